@@ -1,0 +1,4 @@
+namespace EvviRio {
+    public enum AppearanceMode { Light, Dark, System }
+    public enum SettingsSection { Appearance, Chrome, Certificates, Tabs }
+}
