@@ -1,4 +1,4 @@
-using LocalAgent;
+using static EvviRio.LocalAgent;
 
 namespace EvviRio;
 
