@@ -331,10 +331,10 @@ public sealed class AgentViewController : UserControl
                 ev.Action = CoreWebView2ServerCertificateErrorAction.Default;
                 return;
             }
-            var v = AgentTrust.Shared.Evaluate(host, der, out var presented, out _);
+            var v = AgentTrust.Shared.Evaluate(host, der, out var presented, out var _);
             // AlwaysAllow is cached by WebView2 for the host. ClearCertificateDecisions drops that
             // cache when the agent changes, so a later agent on the same host is evaluated again.
-            ev.Action = v == AgentTrust.Verdict.Accept
+            ev.Action = v == AgentTrust.Verdict.Trusted
                 ? CoreWebView2ServerCertificateErrorAction.AlwaysAllow
                 : CoreWebView2ServerCertificateErrorAction.Cancel;
         };
@@ -716,7 +716,7 @@ public sealed class AgentViewController : UserControl
         }
         // The pill stays visible but cannot be clicked while an update is downloading, installing
         // or relaunching. In every other visible stage it can be clicked.
-        _updateBtn.Enabled = phase.Stage is not (AppUpdater.Stage.Downloading or AppUpdater.Stage.Installing or AppUpdater.Stage.Relaunching);
+        _updateBtn.Enabled = phase.Stage is not (AppUpdater.Stage.Downloading or AppUpdater.Stage.Installing or AppUpdater.Stage.Restarting);
     }
 
     /// <summary>

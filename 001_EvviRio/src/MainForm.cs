@@ -623,7 +623,7 @@ namespace EvviRio
             var added = Dialogs.AgentPrompt(owner, "Add an agent", "The agent's web UI address, e.g. https://203.0.113.10:18669/ui/ (agents serve HTTPS; the certificate is approved on first contact). The name is what the list shows; empty uses the address.");
             if (added != null)
             {
-                ConnectRemote(added.Value.Url, added.Value.Label?.Trim());
+                ConnectRemote(added.Value.Url, added.Value.Name?.Trim());
             }
         }
 

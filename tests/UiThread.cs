@@ -1,0 +1,50 @@
+using System.Threading;
+using EvviRio;
+
+namespace Tests;
+
+/// <summary>One WinForms thread for the tests, set as the app's Ui.Anchor as MainForm's is.</summary>
+static class UiThread
+{
+    static readonly Lazy<Control> Anchor = new(() =>
+    {
+        Control? anchor = null;
+        var ready = new ManualResetEventSlim();
+        var t = new Thread(() =>
+        {
+            anchor = new Control();
+            anchor.CreateControl();
+            _ = anchor.Handle;
+            Ui.Anchor = anchor;
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        t.SetApartmentState(ApartmentState.STA);
+        t.Start();
+        ready.Wait();
+        return anchor!;
+    });
+
+    public static T Run<T>(Func<T> f) => (T)Anchor.Value.Invoke(f);
+
+    public static void Run(Action a) => Anchor.Value.Invoke(a);
+
+    /// <summary>Starts the work on the UI thread and waits for its task there.</summary>
+    public static T Await<T>(Func<Task<T>> f, int seconds = 60)
+    {
+        var task = Run(f);
+        if (!task.Wait(TimeSpan.FromSeconds(seconds))) throw new TimeoutException("UI work did not finish");
+        return task.Result;
+    }
+
+    /// <summary>Waits until the condition, checked on the UI thread, holds.</summary>
+    public static void WaitFor(Func<bool> condition, int seconds = 30, string what = "condition")
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!Run(condition))
+        {
+            if (DateTime.UtcNow > until) throw new TimeoutException("timed out waiting for " + what);
+            Thread.Sleep(100);
+        }
+    }
+}
