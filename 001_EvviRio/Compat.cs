@@ -1,5 +1,6 @@
 // Members the sources call that net48 lacks and no package supplies. Each behaves as its .NET
 // counterpart does; the extension blocks sit in the global namespace so they apply everywhere.
+global using static Compat;
 using System.Globalization;
 using System.IO.Compression;
 using System.Net;
@@ -43,6 +44,20 @@ namespace System.Text
 
 static class Compat
 {
+    /// <summary>
+    /// .NET's Control.LogicalToDeviceUnits, which Mono's WinForms lacks: a 96-dpi length in this
+    /// screen's pixels. Mono draws every window at the screen's DPI, so that is the device DPI.
+    /// Imported with "using static" so the controls' unqualified calls find it.
+    /// </summary>
+    public static int LogicalToDeviceUnits(int value) => (int)Math.Round(value * ScreenDpi.Value / 96.0);
+
+    static readonly Lazy<float> ScreenDpi = new(() => { using var g = Graphics.FromHwnd(IntPtr.Zero); return g.DpiX; });
+
+    extension(Control control)
+    {
+        public int LogicalToDeviceUnits(int value) => Compat.LogicalToDeviceUnits(value);
+    }
+
     extension(Application)
     {
         /// <summary>As in .NET: asks for the DPI mode and says whether it was set. Mono scales
