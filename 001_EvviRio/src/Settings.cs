@@ -96,7 +96,7 @@ public static class Settings
         public double? agentZoom { get; set; }
         /// <summary>Whether the agent's cursor is drawn while it controls the screen.</summary>
         public bool? showAgentCursor { get; set; }
-        /// <summary>The look of the app, one of "light", "dark" or "hacking".</summary>
+        /// <summary>The look of the app, one of "light", "dark" or "system".</summary>
         public string? appearanceMode { get; set; }
         /// <summary>Whether the install-Chrome offer has already been made.</summary>
         public bool? chromeOfferShown { get; set; }
@@ -346,7 +346,7 @@ public static class Settings
             : (steps.LastOrDefault(s => s < z - 0.001, steps[0]));
     }
 
-    /// <summary>The look the person chose: "light", "dark" or "hacking".</summary>
+    /// <summary>The look the person chose: "light", "dark" or "system".</summary>
     public static string AppearanceMode
     {
         get => S.appearanceMode ?? "light";
