@@ -36,8 +36,8 @@ public static class FileDrag
             // The parent must be the temp directory itself; trailing separators are trimmed and
             // case is ignored so "C:\Temp\" and "c:\temp" compare equal.
             return parent != null
-                && Path.GetFullPath(parent).TrimEnd('\\')
-                    .Equals(Path.GetFullPath(Path.GetTempPath()).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
+                && Path.GetFullPath(parent).TrimEnd('\\', '/')
+                    .Equals(Path.GetFullPath(Path.GetTempPath()).TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase);
         }
         catch { return false; }
     }

@@ -65,7 +65,7 @@ public sealed class SettingsWindow : Form
         base.Dispose(disposing);
     }
 
-    public TabPage Page(SettingsSection s) => _pages.TabPages[s.ToString()];
+    private TabPage Page(SettingsSection s) => _pages.TabPages[s.ToString()];
 
     /// <summary>A page's content: one column, a row for each control.</summary>
     private TableLayoutPanel Column(SettingsSection s)
