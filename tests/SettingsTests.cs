@@ -22,6 +22,7 @@ public class SettingsTests
             var limit = (NumericUpDown)w.Controls.Find("maxAgentTabs", true).Single();
             limit.Text = "99";                // typed past the maximum
             _ = limit.Value;
+            w.Controls.OfType<TabControl>().Single().SelectTab(nameof(SettingsSection.Certificates));
             ((Button)w.Controls.Find("forget " + cert.Origin.Address, true).Single()).PerformClick();
         });
         Assert.Equal(TabLimit.Max, Settings.MaxAgentTabs);
