@@ -67,6 +67,23 @@ public class LocalAgentTests : IClassFixture<StandIn>
         Assert.Equal("stopped", LocalAgent.Describe(Local.CurrentState));
     }
 
+    [Fact]
+    public void FailsWithTheReasonWhenThePortIsTaken()
+    {
+        Local.Install(new LocalAgent.Engine { Provider = "anthropic", Key = "k" });
+        var config = File.ReadAllText(LocalAgent.ConfigPath);
+        var taken = Json.ParseObject(config);
+        taken["port"] = StandIn.Port;
+        File.WriteAllText(LocalAgent.ConfigPath, Json.Serialize(taken));
+        try
+        {
+            Local.Start();
+            UiThread.WaitFor(() => Local.CurrentState.Kind == LocalAgent.Kind.Failed, 20, "Failed");
+            Assert.Contains("cannot listen on 127.0.0.1:" + StandIn.Port, Local.CurrentState.Message);
+        }
+        finally { File.WriteAllText(LocalAgent.ConfigPath, config); }
+    }
+
     /// <summary>A job queued on the agent is polled, acknowledged, performed by the control
     /// server and its reply reaches the agent.</summary>
     [Fact]
