@@ -1,6 +1,9 @@
 using System.Threading;
 using EvviRio;
 
+// One UI thread and one home for all tests: they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests;
 
 /// <summary>One WinForms thread for the tests, set as the app's Ui.Anchor as MainForm's is.</summary>
