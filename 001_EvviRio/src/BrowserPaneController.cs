@@ -250,8 +250,9 @@ public sealed class BrowserPaneController : UserControl
     {
         tab.LastTouched = DateTime.UtcNow;
         var opened = OnAgentActivity?.Invoke(tab.Owner?.Key, foreground) ?? false;
-        // A pane that just opened for this activity shows what the agent is doing.
-        if (opened && (_current == null || foreground) && VisibleTabs().Contains(tab)) Select(tab);
+        // A pane that just opened for this activity, or one with nothing in front, shows what the
+        // agent is doing.
+        if ((opened || _current == null) && VisibleTabs().Contains(tab)) Select(tab);
         EnforceLimit(tab.Id);
         RefreshStrip();
         return opened;
