@@ -315,7 +315,7 @@ public sealed class BrowserPaneController : UserControl
             if (Json.Bool(found, "ok") && Json.Num(found, "x") is { } x && Json.Num(found, "y") is { } y)
             {
                 // The page reports CSS pixels; the view shows them zoomed and DPI-scaled.
-                var scale = (float)(tab.View.ZoomFactor * DeviceDpi / 96.0);
+                var scale = (float)(tab.View.ZoomFactor * LogicalToDeviceUnits(1000) / 1000.0);
                 to = new PointF((float)x * scale, (float)y * scale);
             }
         }
@@ -427,7 +427,7 @@ public sealed class BrowserPaneController : UserControl
     /// </summary>
     double CurrentZoom => Settings.BrowserZoom > 0 ? Settings.BrowserZoom
         : _host.Width <= 0 ? 1.0
-        : Math.Max(Settings.ZoomSteps[0], Math.Min(1.0, _host.Width / (Settings.BrowserLayoutWidth * DeviceDpi / 96.0)));
+        : Math.Max(Settings.ZoomSteps[0], Math.Min(1.0, _host.Width / (Settings.BrowserLayoutWidth * LogicalToDeviceUnits(1000) / 1000.0)));
 
     public void Zoom(int direction)
     {
