@@ -211,6 +211,7 @@ public sealed class BrowserPaneController : UserControl
     {
         if (tab.Owner != null && tab.Owner.Key != (ViewedConversation ?? "")) ShowConversation(tab.Owner.Key);
         _current = tab;
+        _address.Modified = false;
         _lastShown[ViewedConversation ?? ""] = tab.Id;
         tab.View.BringToFront();
         BrowserTab.KeepVisibleToChromium(tab.View);
@@ -366,6 +367,7 @@ public sealed class BrowserPaneController : UserControl
     {
         if (e.KeyCode != Keys.Enter || string.IsNullOrWhiteSpace(_address.Text)) return;
         e.Handled = e.SuppressKeyPress = true;
+        _address.Modified = false;
         if (_current == null) Select(Open(null, null, null, userOpened: true));
         _current!.UserNavigate(_address.Text);
         try { _current.View.Focus(); } catch { }
@@ -409,7 +411,8 @@ public sealed class BrowserPaneController : UserControl
             if (tab?.View.CoreWebView2 is { } core) { url = tab.Url; back = core.CanGoBack; forward = core.CanGoForward; }
         }
         catch { }
-        if (!_address.Focused) _address.Text = url == "about:blank" ? "" : url;
+        // What the user is typing stays until they press Enter or switch tabs.
+        if (!_address.Modified) _address.Text = url == "about:blank" ? "" : url;
         _back.Enabled = back;
         _forward.Enabled = forward;
         _reload.Enabled = tab != null;
