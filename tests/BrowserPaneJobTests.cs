@@ -84,6 +84,7 @@ public sealed class BrowserPaneJobTests : IDisposable
         var port = FreePort();
         var server = new ControlServer((ushort)port, _pane);
         server.Start();
+        UiThread.Run(() => _pane.ShowConversation("c1"));   // the agent view is on the caller's conversation
         try
         {
             using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}"), Timeout = TimeSpan.FromSeconds(90) };
