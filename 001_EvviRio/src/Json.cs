@@ -30,7 +30,7 @@ namespace EvviRio {
                     foreach (var item in e.EnumerateArray()) a.Add(ToClr(item));
                     return a;
                 case JsonValueKind.String: return e.GetString();
-                case JsonValueKind.Number: return e.TryGetInt64(out var l) ? l : e.GetDouble();
+                case JsonValueKind.Number: return e.TryGetInt64(out var l) ? (object)l : e.GetDouble();
                 case JsonValueKind.True: return true;
                 case JsonValueKind.False: return false;
                 default: return null;

@@ -227,6 +227,7 @@ namespace Microsoft.Web.WebView2.Core
                     Dispatch(root);
                 }
             }
+            catch (ThreadAbortException) { }
             catch (Exception e) { Console.Error.WriteLine("[webview2] devtools connection: " + e.Message); }
             foreach (var c in _calls.Values) c.done.TrySetException(new InvalidOperationException("The browser connection closed."));
         }
