@@ -80,7 +80,10 @@ namespace Microsoft.Web.WebView2.Core
                 else args.Add(a);
             args.Add("--disable-features=" + string.Join(",", disabled));
             args.Add("about:blank");
-            var psi = new ProcessStartInfo(exe, string.Join(" ", args.Select(Quote)))
+            // A small shell watches this process and ends Chromium with it, however this process ends.
+            var watch = Quote(exe) + " " + string.Join(" ", args.Select(Quote)) + " & c=$!; trap 'kill $c' TERM;"
+                + " while kill -0 " + Process.GetCurrentProcess().Id + " 2>/dev/null && kill -0 $c 2>/dev/null; do sleep 1; done; kill $c 2>/dev/null";
+            var psi = new ProcessStartInfo("/bin/sh", "-c " + Quote(watch))
             { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
             var tail = new ConcurrentQueue<string>();
             var browser = Process.Start(psi)!;
@@ -113,8 +116,12 @@ namespace Microsoft.Web.WebView2.Core
 
         internal void Close()
         {
-            try { if (!_browser.HasExited) _browser.Kill(); } catch { }
+            // SIGTERM to the watching shell, whose trap ends Chromium.
+            try { if (!_browser.HasExited) kill(_browser.Id, 15); } catch { }
         }
+
+        [System.Runtime.InteropServices.DllImport("libc")]
+        static extern int kill(int pid, int signal);
 
         static bool IsRoot()
         {
@@ -125,7 +132,8 @@ namespace Microsoft.Web.WebView2.Core
         static IEnumerable<string> SplitArgs(string? s) =>
             (s ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
-        static string Quote(string a) => a.IndexOfAny(new[] { ' ', '"', '\'' }) < 0 ? a : "\"" + a.Replace("\"", "\\\"") + "\"";
+        static string Quote(string a) => a.IndexOfAny(new[] { ' ', '"', '\'', '$', '&', ';', '\\' }) < 0 ? a
+            : "\"" + a.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("$", "\\$") + "\"";
 
         // Browser-wide events: popups opened by our pages, titles, downloads.
         void OnBrowserEvent(string method, JsonElement p)
