@@ -443,6 +443,8 @@ public sealed class AgentViewController : UserControl
         if (string.IsNullOrEmpty(Settings.AgentUrl)) ShowPlaceholder();
         else if (LocalAgent.IsLocal(Settings.Current)) ShowLocalAgentState(LocalAgent.Shared.CurrentState);
         else LoadUrl(Settings.AgentUrl);
+        // A local agent that became ready while the view was starting had its load dropped above.
+        if (LocalAgent.IsLocal(Settings.Current) && LocalAgent.Shared.CurrentState == LocalAgent.State.Running) LocalAgent.Shared.OnReady?.Invoke();
     }
 
     /// <summary>
