@@ -253,7 +253,9 @@ namespace Microsoft.Web.WebView2.Core
 
         void OnCommitted(JsonElement frame)
         {
-            Source = frame.GetProperty("url").GetString() + (frame.TryGetProperty("urlFragment", out var f) ? f.GetString() : "");
+            // An error page keeps the address that failed, as WebView2's Source does.
+            Source = frame.TryGetProperty("unreachableUrl", out var failed) ? failed.GetString()!
+                : frame.GetProperty("url").GetString() + (frame.TryGetProperty("urlFragment", out var f) ? f.GetString() : "");
             _pageTitle = "";
             var loader = frame.GetProperty("loaderId").GetString()!;
             var nav = _navs.TryGetValue(loader, out var n) ? n : _latest is { NetworkId: null, Committed: false } l ? l : null;
@@ -263,6 +265,8 @@ namespace Microsoft.Web.WebView2.Core
 
         void OnLoaded()
         {
+            // A loaded page is painted again: the last screencast frame may show the page before.
+            if (_cast != null) Repaint();
             if (_committed is not { Done: false, Held: false } nav) return;
             nav.Done = true;
             if (nav.NetworkId != null) { _navs.Remove(nav.NetworkId); _responded.Remove(nav.NetworkId); }
