@@ -279,7 +279,8 @@ static class Agent
     static string Page(string title, string body) =>
         "<!doctype html><html><head><meta charset=\"utf-8\"><title>" + title + "</title><style>body{font-family:system-ui,sans-serif;margin:0;color:#223}" +
         "header{padding:10px 16px;background:#234;color:#fff}main{display:flex}nav{width:220px;padding:12px;border-right:1px solid #ddd}" +
-        "#chatBody{flex:1;padding:12px;min-height:300px}.msg{padding:6px 0;border-bottom:1px solid #eee}form{margin:8px 0}</style></head><body><header>" +
+        "#chatBody{flex:1;padding:12px;min-height:300px}.msg{padding:6px 0;border-bottom:1px solid #eee}form{margin:8px 0}" +
+        "@media (prefers-color-scheme:dark){body{background:#1b1d22;color:#dde}a{color:#8bf}nav{border-color:#445}}</style></head><body><header>" +
         title + "</header>" + body + "</body></html>";
 
     static string SignInPage(string error) => Page("Sign in to the agent",
