@@ -15,7 +15,7 @@ public class AgentViewTests
     [Fact]
     public void AgentViewShowsTheAgentAndSendsAnotherHostsLinkToTheBrowserPane()
     {
-        var port = FreePort();
+        var port = UiThread.FreePort();
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
@@ -183,14 +183,5 @@ public class AgentViewTests
         if (flaw == Flaw.NoTlsKeyUsage)
             builder.Extensions.Add(new Mono.Security.X509.Extensions.KeyUsageExtension { KeyUsage = Mono.Security.X509.Extensions.KeyUsages.keyCertSign });
         return new X509Certificate2(builder.Sign(rsa));
-    }
-
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 }

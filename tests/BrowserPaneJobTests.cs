@@ -18,7 +18,7 @@ public sealed class BrowserPaneJobTests : IDisposable
 
     public BrowserPaneJobTests()
     {
-        _base = $"http://127.0.0.1:{FreePort()}/";
+        _base = $"http://127.0.0.1:{UiThread.FreePort()}/";
         _site.Prefixes.Add(_base);
         _site.Start();
         _ = Task.Run(Serve);
@@ -36,15 +36,6 @@ public sealed class BrowserPaneJobTests : IDisposable
     {
         UiThread.Run(() => _window.Close());
         _site.Stop();
-    }
-
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 
     async Task Serve()
@@ -81,7 +72,7 @@ public sealed class BrowserPaneJobTests : IDisposable
     [Fact]
     public void AnAgentDrivesAPageThroughTheControlApi()
     {
-        var port = FreePort();
+        var port = UiThread.FreePort();
         var server = new ControlServer((ushort)port, _pane);
         server.Start();
         UiThread.Run(() => _pane.ShowConversation("c1"));   // the agent view is on the caller's conversation

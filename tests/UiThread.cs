@@ -40,6 +40,16 @@ static class UiThread
         return task.Result;
     }
 
+    /// <summary>A loopback port that is free now, for a server a test starts.</summary>
+    public static int FreePort()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
     /// <summary>Waits until the condition, checked on the UI thread, holds.</summary>
     public static void WaitFor(Func<bool> condition, int seconds = 30, string what = "condition")
     {
