@@ -479,8 +479,10 @@ namespace Microsoft.Web.WebView2.Core
             do
             {
                 Interlocked.Exchange(ref _capturing, 1);
-                var r = await Call("Page.captureScreenshot", new { format = "jpeg", quality = 90 });
-                var jpeg = Convert.FromBase64String(r.GetProperty("data").GetString()!);
+                var shot = Call("Page.captureScreenshot", new { format = "jpeg", quality = 90 });
+                // A capture asked while a navigation swaps the page's renderer is never answered: ask again.
+                if (await Task.WhenAny(shot, Task.Delay(2000)) != shot) { Interlocked.Exchange(ref _capturing, 2); continue; }
+                var jpeg = Convert.FromBase64String((await shot).GetProperty("data").GetString()!);
                 Post(() => Frame?.Invoke(jpeg));
             } while (Interlocked.CompareExchange(ref _capturing, 0, 1) != 1);
         }
