@@ -114,7 +114,7 @@ public sealed class BrowserPaneJobTests : IDisposable
     public void TheUserBrowsesInATabOfTheirOwn()
     {
         UiThread.Run(() => _pane.OpenUserTab(_base));
-        UiThread.WaitFor(() => _pane.Tabs.Single().Title == "Form page", 60, "the first page");
+        UiThread.WaitFor(() => _pane.Tabs.Single().Title == "Form page" && All(_pane).OfType<TextBox>().Any(t => t.Text == _base), 60, "the first page");
         UiThread.Run(() =>
         {
             var address = All(_pane).OfType<TextBox>().First(t => t.Text == _base);
