@@ -60,7 +60,6 @@ namespace Microsoft.Web.WebView2.Core
         readonly HashSet<string> _frames = new();
         internal DateTime LastInput;
         (int, int)? _cast;
-        double _zoom = 1;
         internal Action<byte[]>? Frame;
 
         CoreWebView2(CoreWebView2Environment env, string targetId, SynchronizationContext? ui)
@@ -431,15 +430,15 @@ namespace Microsoft.Web.WebView2.Core
 
         // ---- the control's side: size, zoom, painting, input --------------------------------
 
-        /// <summary>Lays the page out at the control's size; the zoom scales CSS pixels as browser zoom does.</summary>
+        /// <summary>Lays the page out at the control's size divided by the zoom, so it reflows as in browser zoom;
+        /// the control scales the CSS pixels' frames to its size.</summary>
         internal void SetViewport(int width, int height, double zoom, bool paint)
         {
             width = Math.Max(width, 1); height = Math.Max(height, 1);
-            _zoom = zoom;
             Send("Emulation.setDeviceMetricsOverride", new
             {
                 width = (int)Math.Max(1, Math.Round(width / zoom)), height = (int)Math.Max(1, Math.Round(height / zoom)),
-                deviceScaleFactor = zoom, mobile = false,
+                deviceScaleFactor = 1, mobile = false,
             });
             var cast = paint ? (width, height) : ((int, int)?)null;
             if (cast == _cast) return;
@@ -503,8 +502,6 @@ namespace Microsoft.Web.WebView2.Core
             if (method == "Page.screencastFrame")
             {
                 Send("Page.screencastFrameAck", new { sessionId = p.GetProperty("sessionId").GetInt32() });
-                // Screencast frames come in CSS pixels; a zoomed page is captured at its device pixels.
-                if (Math.Abs(_zoom - 1) > 0.001) { Repaint(); return; }
                 var jpeg = Convert.FromBase64String(p.GetProperty("data").GetString()!);
                 Post(() => Frame?.Invoke(jpeg));
                 return;
