@@ -201,7 +201,7 @@ namespace Microsoft.Web.WebView2.Core
             if (_resume != null)
             {
                 // The navigation a certificate decision let through, restarted under the same id.
-                var resumed = _resume; _resume = null;
+                var resumed = _resume; _resume = null; resumed.Held = false;
                 resumed.NetworkId = networkId; if (networkId != null) _navs[networkId] = resumed;
                 await IgnoreCertificateErrors(true);
                 await Call("Fetch.continueRequest", new { requestId });
@@ -353,9 +353,10 @@ namespace Microsoft.Web.WebView2.Core
             if (args.Action == CoreWebView2ServerCertificateErrorAction.AlwaysAllow && _latest == nav)
             {
                 Env.AllowedOrigins.Add(uri.Authority);
-                nav.Held = false;
                 _resume = nav;
-                Send("Page.navigate", new { url = nav.Uri });
+                // Chromium drops (ERR_ABORTED) a navigation started while the failed one still commits its error page.
+                while ((await Call("Page.navigate", new { url = nav.Uri })).TryGetProperty("errorText", out _) && _resume == nav)
+                    await Task.Delay(100);
                 return;
             }
             nav.Done = true;
