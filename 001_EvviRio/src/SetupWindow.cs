@@ -408,8 +408,9 @@ public sealed class SetupWindow : Form
             Fail("Enter the agent's address.");
             return;
         }
-        // Remote connect neither disables the button nor sets _installing, so a repeat click calls
-        // the handler again.
+        // Remote connect does not disable the button, so a repeat click calls the handler again.
+        // _installing marks the answer as given, so the close that follows does not quit the app.
+        _installing = true;
         OnConnectRemote?.Invoke(urlText);
     }
 
