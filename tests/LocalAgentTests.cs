@@ -213,4 +213,28 @@ public class LocalAgentTests : IClassFixture<StandIn>
         Assert.Equal(status, shown);
         Assert.Equal(installedModel, engine?.Model);
     }
+
+    /// <summary>First run, Existing agent: the address is handed on and the window's close does not quit the app.</summary>
+    [Fact]
+    public void ConnectingAnExistingAgentOnFirstRunDoesNotQuit()
+    {
+        var (url, quit) = UiThread.Run(() =>
+        {
+            var quitAsked = false;
+            using var sentinel = new Form { ShowInTaskbar = false };
+            sentinel.FormClosing += (_, e) => { quitAsked |= e.CloseReason == CloseReason.ApplicationExitCall; e.Cancel = true; };
+            sentinel.Show();
+            var w = new SetupWindow(false);
+            string? got = null;
+            w.OnConnectRemote = u => { got = u; w.Close(); };
+            w.Show();
+            T F<T>(string name) => (T)typeof(SetupWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w)!;
+            F<RadioButton>("_modeRemote").Checked = true;
+            F<TextBox>("_remoteUrlField").Text = "http://127.0.0.1:18672/ui/";
+            typeof(SetupWindow).GetMethod("Go", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(w, null);
+            return (got, quitAsked);
+        });
+        Assert.Equal("http://127.0.0.1:18672/ui/", url);
+        Assert.False(quit);
+    }
 }
