@@ -4,7 +4,7 @@ set -u
 cd "$(dirname "$0")/.."
 export MONO_IOMAP=all PATH="$PWD/stubs/bin:$PATH"
 dotnet build tests/Tests.csproj -v q -nologo || { echo "0 passed, 1 failed"; exit 1; }
-runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
+runner=$(dotnet nuget locals global-packages -l | sed "s/^global-packages: //")xunit.runner.console/2.9.3/tools/net472/xunit.console.exe
 out=$(mktemp -d)
 # A home of its own, so settings, Mono's registry and the agent's files start clean.
 HOME="$out/home" xvfb-run -a -s "-screen 0 1600x1000x24" \
