@@ -50,7 +50,8 @@ namespace Microsoft.Web.WebView2.Core
         readonly Dictionary<string, Nav> _navs = new();
         Nav? _latest, _committed, _resume;
         CoreWebView2NavigationKind? _pendingKind;
-        bool _pendingOwn, _ignoringCertificates;
+        bool _ignoringCertificates;
+        string? _pendingOwn;   // the address of a navigation the host started, until its request shows
         (string Url, string Reason, DateTime At)? _requested;
         string? _startedType;
         Nav? _downloadNav;
@@ -178,9 +179,9 @@ namespace Microsoft.Web.WebView2.Core
         // (with its real headers); others (data:, about:) are announced here.
         void Go(string scheme, string uri, CoreWebView2NavigationKind kind, Action start)
         {
-            _pendingOwn = true; _pendingKind = kind;
+            _pendingOwn = uri; _pendingKind = kind;
             if (scheme is "http" or "https") { start(); return; }
-            _pendingOwn = false; _pendingKind = null;
+            _pendingOwn = null; _pendingKind = null;
             var nav = new Nav { Id = ++_lastNavId, Uri = uri, Kind = kind };
             var args = new CoreWebView2NavigationStartingEventArgs(uri, nav.Id, false, false, kind, new CoreWebView2HttpRequestHeaders(default));
             _latest = nav;
@@ -188,6 +189,9 @@ namespace Microsoft.Web.WebView2.Core
             if (args.Cancel) { nav.Done = true; Raise(NavigationCompleted, this, new CoreWebView2NavigationCompletedEventArgs(false, CoreWebView2WebErrorStatus.OperationCanceled, nav.Id)); return; }
             start();
         }
+
+        static bool SameAddress(string? a, string b) =>
+            a != null && System.Uri.TryCreate(a, UriKind.Absolute, out var x) && System.Uri.TryCreate(b, UriKind.Absolute, out var y) && x == y;
 
         async Task OnRequestPausedAsync(JsonElement p)
         {
@@ -217,10 +221,11 @@ namespace Microsoft.Web.WebView2.Core
                     Kind = _pendingKind ?? (requested == "reload" || _startedType is "reload" or "reloadBypassingCache" ? CoreWebView2NavigationKind.Reload
                         : _startedType is "historyDifferentDocument" or "historySameDocument" or "restore" or "restoreWithPost" ? CoreWebView2NavigationKind.BackOrForward
                         : CoreWebView2NavigationKind.NewDocument),
-                    User = !_pendingOwn && (requested is "anchorClick" or "formSubmissionGet" or "formSubmissionPost"
+                    // A page's own navigation that overtakes the host's still counts as the user's.
+                    User = !SameAddress(_pendingOwn, url) && (requested is "anchorClick" or "formSubmissionGet" or "formSubmissionPost"
                         || requested == "scriptInitiated" && (DateTime.UtcNow - LastInput).TotalSeconds < 1),
                 };
-                _pendingOwn = false; _pendingKind = null; _requested = null; _startedType = null;
+                _pendingOwn = null; _pendingKind = null; _requested = null; _startedType = null;
             }
             nav!.Uri = url;
             _latest = nav;
