@@ -11,7 +11,7 @@ namespace Tests;
 /// <summary>A second copy of the bundled stand-in agent, as an agent elsewhere on the network.</summary>
 public sealed class StandIn : IDisposable
 {
-    public const int Port = 18791;
+    public static readonly int Port = UiThread.FreePort();
     public readonly string Url = $"http://127.0.0.1:{Port}/ui/";
     readonly Process _p;
 
@@ -110,11 +110,11 @@ public class LocalAgentTests : IClassFixture<StandIn>
     }
 
     [Theory]
-    [InlineData("http://127.0.0.1:18791/ui/", "Online · v")]
+    [InlineData("http://127.0.0.1:{0}/ui/", "Online · v")]
     [InlineData("http://127.0.0.1:1/ui/", "Offline — connection refused")]
     [InlineData("http://exa mple:80/ui/", "Bad address")]
     public void ProbeWording(string url, string prefix)
-        => Assert.StartsWith(prefix, AgentsWindow.ProbeAsync(new AgentEntry { Url = url }).Result.Text);
+        => Assert.StartsWith(prefix, AgentsWindow.ProbeAsync(new AgentEntry { Url = string.Format(url, StandIn.Port) }).Result.Text);
 
     [Theory]
     [InlineData("1.0.0", "1.0.1", true)]
@@ -236,5 +236,31 @@ public class LocalAgentTests : IClassFixture<StandIn>
         });
         Assert.Equal("http://127.0.0.1:18672/ui/", url);
         Assert.False(quit);
+    }
+
+    /// <summary>A local agent already running when the agent view starts is loaded once the view is ready.</summary>
+    [Fact]
+    public void AViewThatStartsAfterTheAgentIsReadyLoadsIt()
+    {
+        var ready = 0;
+        var saved = Settings.Agents;
+        Local.Install(new LocalAgent.Engine { Provider = "openai", Key = "k", Model = "m" });
+        Settings.Agents = new List<AgentEntry> { Local.Entry };
+        Settings.ActiveAgent = 0;
+        UiThread.Run(() => { Local.OnState = null; Local.OnReady = () => ready++; });
+        Local.Start();
+        Form? form = null;
+        try
+        {
+            UiThread.WaitFor(() => ready == 1, 30, "OnReady");
+            form = UiThread.Run(() => { var f = new Form(); f.Controls.Add(new AgentViewController { Dock = DockStyle.Fill }); f.Show(); return f; });
+            UiThread.WaitFor(() => ready == 2, 90, "OnReady once the view is ready");
+        }
+        finally
+        {
+            UiThread.Run(() => form?.Dispose());
+            Local.Stop();
+            Settings.Agents = saved;
+        }
     }
 }
