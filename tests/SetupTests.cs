@@ -60,6 +60,40 @@ public class SetupTests
         Assert.Contains($"&quot;{Path.Combine(target, "Bratania.exe")}&quot; --uninstall --silent", values);
     }
 
+    /// <summary>The window install as a user runs it: Enter presses Install, and with "Open Bratania
+    /// Agent when finished" ticked the installed app starts and the window closes.</summary>
+    [Fact]
+    public void TheWindowInstallStartsTheAppAndCloses()
+    {
+        var dir = NewDir();
+        var port = UiThread.FreePort();
+        // The stand-in agent plays the installed app: once started, it answers on the port of its config.json.
+        var entries = Directory.GetFiles(Path.Combine(Bin, "agent"))
+            .Select(f => (Path.GetFileName(f).Replace("bratania-agent.exe", "Bratania.exe"), File.ReadAllBytes(f)))
+            .Append(("config.json", System.Text.Encoding.UTF8.GetBytes($"{{\"port\":{port}}}"))).ToArray();
+        var psi = new ProcessStartInfo("mono", $"\"{SetupWith(dir, entries)}\"") { UseShellExecute = false };
+        psi.EnvironmentVariables["HOME"] = Path.Combine(dir, "home");
+        using var setup = Process.Start(psi)!;
+        try
+        {
+            UiThread.Xdotool("search --sync --onlyvisible --name ^AlleVel$ windowfocus");
+            System.Threading.Thread.Sleep(500);
+            UiThread.Xdotool("key Return");
+            Assert.True(setup.WaitForExit(60_000), "the setup window is still open");
+            using var http = new System.Net.Http.HttpClient();
+            Assert.True(Enumerable.Range(0, 100).Any(_ =>
+            {
+                try { return http.GetAsync($"http://127.0.0.1:{port}/health").Result.IsSuccessStatusCode; }
+                catch { System.Threading.Thread.Sleep(200); return false; }
+            }), "the installed app did not start");
+        }
+        finally
+        {
+            try { setup.Kill(); } catch { }
+            Process.Start(new ProcessStartInfo("pkill", $"-f \"{dir}\"") { UseShellExecute = false })!.WaitForExit();
+        }
+    }
+
     [Fact]
     public void AnEntryOutsideTheFolderIsRefusedBeforeAnythingIsWritten()
     {

@@ -50,6 +50,13 @@ static class UiThread
         return port;
     }
 
+    /// <summary>Runs xdotool (a minute at most), for a test that types into another process's window.</summary>
+    public static void Xdotool(string args)
+    {
+        using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("timeout", "60 xdotool " + args) { UseShellExecute = false })!;
+        p.WaitForExit();
+    }
+
     /// <summary>Waits until the condition, checked on the UI thread, holds.</summary>
     public static void WaitFor(Func<bool> condition, int seconds = 30, string what = "condition")
     {

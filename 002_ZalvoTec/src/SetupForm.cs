@@ -207,7 +207,7 @@ internal sealed class SetupForm : Form
             _close.Visible = false;
             // With launch chosen, the window closes right after starting the app, and the Finish
             // button is never used.
-            if (_launch.Checked) { Program.Launch(target); Close(); }
+            if (_launch.Checked) { Program.Launch(target); _working = false; Close(); }
         }
         catch (Exception e)
         {
