@@ -1072,7 +1072,7 @@ namespace EvviRio
         /// </summary>
         private void EditCommand(string what)
         {
-            if (ActiveControl is not TextBoxBase field)
+            if (DeepestActive() is not TextBoxBase field)
             {
                 return;
             }
