@@ -110,21 +110,26 @@ public sealed class BrowserPaneJobTests : IDisposable
 
     static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
 
+    /// <summary>Types into the pane's address bar and presses Enter.</summary>
+    void Go(string url) => UiThread.Run(() =>
+    {
+        var address = All(_pane).OfType<TextBox>().Single(t => t.Parent is not FindBar);
+        address.Text = url;
+        typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(address, new object[] { new KeyEventArgs(Keys.Enter) });
+    });
+
     [Fact]
     public void TheUserBrowsesInATabOfTheirOwn()
     {
-        UiThread.Run(() => _pane.OpenUserTab(_base));
+        Go(_base);   // into the empty pane: a tab opens on the typed address
         UiThread.WaitFor(() => _pane.Tabs.Single().Title == "Form page" && All(_pane).OfType<TextBox>().Any(t => t.Text == _base), 60, "the first page");
-        UiThread.Run(() =>
-        {
-            var address = All(_pane).OfType<TextBox>().First(t => t.Text == _base);
-            address.Text = _base + "done?q=typed";
-            typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)!
-                .Invoke(address, new object[] { new KeyEventArgs(Keys.Enter) });
-        });
+        Go(_base + "done?q=typed");
         UiThread.WaitFor(() => _pane.Tabs.Single().Title == "Done", 60, "the typed address");
-        UiThread.Run(() => All(_pane).OfType<Button>().First(b => b.Text == "←").PerformClick());
+        // Selected to type over (Ctrl+L), the bar keeps its selection while a page loads.
+        UiThread.Run(() => { _pane.FocusAddressBar(); All(_pane).OfType<Button>().First(b => b.Text == "←").PerformClick(); });
         UiThread.WaitFor(() => _pane.Tabs.Single().Url == _base, 60, "the way back");
+        Assert.Equal(_base + "done?q=typed", UiThread.Run(() => All(_pane).OfType<TextBox>().Single(t => t.Focused).SelectedText));
         UiThread.Run(() => _pane.CloseCurrentTab());
         Assert.Empty(UiThread.Run(() => _pane.Tabs));
     }

@@ -368,8 +368,9 @@ public sealed class BrowserPaneController : UserControl
         if (e.KeyCode != Keys.Enter || string.IsNullOrWhiteSpace(_address.Text)) return;
         e.Handled = e.SuppressKeyPress = true;
         _address.Modified = false;
+        var typed = _address.Text;
         if (_current == null) Select(Open(null, null, null, userOpened: true));
-        _current!.UserNavigate(_address.Text);
+        _current!.UserNavigate(typed);
         try { _current.View.Focus(); } catch { }
     }
 
@@ -411,8 +412,9 @@ public sealed class BrowserPaneController : UserControl
             if (tab?.View.CoreWebView2 is { } core) { url = tab.Url; back = core.CanGoBack; forward = core.CanGoForward; }
         }
         catch { }
-        // What the user is typing stays until they press Enter or switch tabs.
-        if (!_address.Modified) _address.Text = url == "about:blank" ? "" : url;
+        // What the user is typing stays until they press Enter or switch tabs, and what they
+        // selected in the bar to type over stays while the bar has the focus.
+        if (!_address.Modified && !(_address.Focused && _address.SelectionLength > 0)) _address.Text = url == "about:blank" ? "" : url;
         _back.Enabled = back;
         _forward.Enabled = forward;
         _reload.Enabled = tab != null;
