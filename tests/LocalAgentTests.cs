@@ -61,10 +61,39 @@ public class LocalAgentTests : IClassFixture<StandIn>
         using var req = new HttpRequestMessage(HttpMethod.Get, Local.Entry.ApiBase + "/ui/api/chats");
         req.Headers.Add("Cookie", Local.SessionCookie);
         Assert.Equal(HttpStatusCode.OK, http.SendAsync(req).Result.StatusCode);
+        int Paused()
+        {
+            using var actions = new HttpRequestMessage(HttpMethod.Get, Local.Entry.ApiBase + "/ui/api/browser-connection");
+            actions.Headers.Add("Cookie", Local.SessionCookie);
+            return System.Text.RegularExpressions.Regex.Matches(http.SendAsync(actions).Result.Content.ReadAsStringAsync().Result, "\"action\":\"pause\"").Count;
+        }
+        var paused = Paused();
+        ChromeConnection.Shared.PauseOnQuit();
+        Assert.Equal(paused + 1, Paused());
         Local.Stop();
         UiThread.WaitFor(() => states.Last() == LocalAgent.Kind.Stopped, 10, "Stopped");
         Assert.False(Local.IsRunning);
         Assert.Equal("stopped", LocalAgent.Describe(Local.CurrentState));
+    }
+
+    /// <summary>With no local agent, nothing is posted to whatever listens on its default port.</summary>
+    [Fact]
+    public void TheBrowserConnectionIsLeftAloneWithoutALocalAgent()
+    {
+        var config = File.Exists(LocalAgent.ConfigPath) ? File.ReadAllText(LocalAgent.ConfigPath) : null;
+        File.Delete(LocalAgent.ConfigPath);
+        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, LocalAgent.DefaultPort);
+        listener.Start();
+        try
+        {
+            ChromeConnection.Shared.PauseOnQuit();
+            Assert.False(listener.Pending());
+        }
+        finally
+        {
+            listener.Stop();
+            if (config != null) File.WriteAllText(LocalAgent.ConfigPath, config);
+        }
     }
 
     [Fact]

@@ -32,9 +32,11 @@ public sealed class ChromeConnection
 
     private static async Task<bool> SendAsync(string action)
     {
+        var local = LocalAgent.Shared;
+        // The connection is the local agent's: with none installed there is nobody to tell.
+        if (!local.IsInstalled) return false;
         try
         {
-            var local = LocalAgent.Shared;
             using var req = new HttpRequestMessage(HttpMethod.Post, local.Entry.ApiBase + "/ui/api/browser-connection")
             {
                 Content = new StringContent(Json.Serialize(new Dictionary<string, string> { ["action"] = action }), Encoding.UTF8, "application/json"),
