@@ -242,12 +242,14 @@ namespace Microsoft.Web.WebView2.Core
             }
             nav.NetworkId = networkId;
             if (networkId != null) _navs[networkId] = nav;
-            await IgnoreCertificateErrors(System.Uri.TryCreate(url, UriKind.Absolute, out var u) && Env.AllowedOrigins.Contains(u.Authority));
+            await IgnoreCertificateErrors(System.Uri.TryCreate(url, UriKind.Absolute, out var u) && u.Scheme == "https"
+                && Env.AllowedOrigins.Any(a => a.StartsWith(u.Authority + " ", StringComparison.Ordinal))
+                && Env.AllowedOrigins.Contains(Allowance(u, await Task.Run(() => ServerCertificate(u.Host, u.Port)))));
             await Call("Fetch.continueRequest", new { requestId });
         }
 
         // Chromium's certificate override is per page: on while the page's navigation goes to an
-        // origin answered AlwaysAllow (or one just let through), off otherwise.
+        // origin answered AlwaysAllow for the certificate it shows now (or one just let through), off otherwise.
         async Task IgnoreCertificateErrors(bool ignore)
         {
             if (ignore == _ignoringCertificates) return;
@@ -352,11 +354,12 @@ namespace Microsoft.Web.WebView2.Core
             // Chromium's protocol no longer hands out the failing certificate: fetch it from the server.
             var der = await Task.Run(() => ServerCertificate(uri.Host, uri.Port));
             var args = new CoreWebView2ServerCertificateErrorDetectedEventArgs(nav.Uri, status, der == null ? null : new CoreWebView2Certificate(der));
+            var clears = Env.Clears;
             Raise(ServerCertificateErrorDetected, this, args);
             await args.Settled;
             if (args.Action == CoreWebView2ServerCertificateErrorAction.AlwaysAllow && _latest == nav)
             {
-                Env.AllowedOrigins.Add(uri.Authority);
+                if (Env.Clears == clears) Env.AllowedOrigins.Add(Allowance(uri, der));
                 _resume = nav;
                 // Chromium drops (ERR_ABORTED) a navigation started while the failed one still commits its error page.
                 while ((await Call("Page.navigate", new { url = nav.Uri })).TryGetProperty("errorText", out _) && _resume == nav)
@@ -366,6 +369,8 @@ namespace Microsoft.Web.WebView2.Core
             nav.Done = true;
             Raise(NavigationCompleted, this, new CoreWebView2NavigationCompletedEventArgs(false, status, nav.Id));
         }
+
+        static string Allowance(Uri uri, byte[]? der) => uri.Authority + " " + (der == null ? "" : Convert.ToBase64String(der));
 
         static byte[]? ServerCertificate(string host, int port)
         {
@@ -384,6 +389,7 @@ namespace Microsoft.Web.WebView2.Core
         public Task ClearServerCertificateErrorActionsAsync()
         {
             Env.AllowedOrigins.Clear();
+            Env.Clears++;
             return Task.CompletedTask;
         }
 

@@ -25,8 +25,10 @@ namespace Microsoft.Web.WebView2.Core
         internal string DownloadFolder = "";
         internal readonly CoreWebView2Profile Profile;
         internal readonly ConcurrentDictionary<string, CoreWebView2> Pages = new();
-        /// <summary>Origins ("host:port") whose certificate errors were answered AlwaysAllow.</summary>
+        /// <summary>Origins ("host:port") with the server certificate whose errors were answered AlwaysAllow.</summary>
         internal readonly HashSet<string> AllowedOrigins = new();
+        /// <summary>How often those were cleared: a decision that settles across a clear is not kept.</summary>
+        internal int Clears;
         readonly ConcurrentDictionary<string, CoreWebView2DownloadOperation> _downloads = new();
         Process _browser = null!;
 
