@@ -302,7 +302,7 @@ static class Agent
             "async function list(){const l=await api('chats');document.getElementById('list').innerHTML=l.map(c=>`<p><a href=\"#/chat/${c.id}\">${esc(c.title)}</a></p>`).join('');}\n" +
             "async function show(){const m=location.hash.match(/^#\\/chat\\/(.+)$/);const b=document.getElementById('chatBody');if(!m){b.innerHTML='<p>Pick or start a conversation.</p>';return;}\n" +
             " const c=await api('chats/'+m[1]);b.innerHTML=(c.messages||[]).map(x=>`<div class=msg>${esc(x.text)}</div>`).join('')+\n" +
-            " `<form id=say><input id=text size=60><button>Send</button> <a href=\"/ui/api/session-files?action=download&chat=${m[1]}\">Download</a></form>`;\n" +
+            " `<form id=say><input id=text size=60><button>Send</button> <a download href=\"/ui/api/session-files?action=download&chat=${m[1]}\">Download</a></form>`;\n" +
             " document.getElementById('say').onsubmit=async e=>{e.preventDefault();await post('chats/'+m[1]+'/messages',{text:document.getElementById('text').value});show();};}\n" +
             "document.getElementById('new').onclick=async()=>{const c=await post('chats',{title:'Conversation '+new Date().toLocaleTimeString()});await list();location.hash='#/chat/'+c.id;};\n" +
             "document.getElementById('job').onsubmit=async e=>{e.preventDefault();const j=await post('browser-bridge/enqueue',{method:'GET',path:document.getElementById('jobPath').value});\n" +
