@@ -111,18 +111,18 @@ public sealed class AgentTrust {
         }) { Timeout = timeout };
 
     /// <summary>The validation callback for the agent's HttpClients. A certificate
-    /// with a valid chain passes; otherwise the host and certificate are judged by
-    /// <see cref="Shared"/> (loopback agent or pinned fingerprint).</summary>
+    /// with a valid chain passes unless its host is pinned; otherwise the host and certificate
+    /// are judged by <see cref="Shared"/> (loopback agent or pinned fingerprint).</summary>
     public static bool CheckCertificate(HttpRequestMessage req, X509Certificate2? cert,
                                         X509Chain? chain, SslPolicyErrors errors) {
-        // A chain the platform accepts passes before any pin is consulted, so a pinned host
-        // presenting a publicly valid certificate is never compared against its pin.
-        if (errors == SslPolicyErrors.None) return true;   // a recognised chain, e.g. external
-        if (cert is null) return false;
-
         // With no request URI the host is empty: it is not loopback and has no pin, so the
         // certificate ends up pending under the empty key, which TakePending refuses to look up.
         string host = req?.RequestUri?.Host ?? "";
+
+        // A chain the platform accepts passes only on a host with no pin: a pinned host has to
+        // present its pinned certificate, publicly valid or not.
+        if (errors == SslPolicyErrors.None && Settings.PinnedFingerprint(host) == null) return true;   // a recognised chain, e.g. external
+        if (cert is null) return false;
 
         return Shared.IsTrusted(host, cert.GetRawCertData());
     }
