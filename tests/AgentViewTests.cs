@@ -1,9 +1,12 @@
 using System.Net;
+using System.Net.Http;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading;
 using EvviRio;
 using Microsoft.Web.WebView2.Core;
 
@@ -26,7 +29,8 @@ public class AgentViewTests
             {
                 var ctx = listener.GetContext();
                 var body = Encoding.UTF8.GetBytes($"<html><head><title>Agent page</title></head><body>" +
-                    $"<a id='out' href='{external}' style='display:block;font-size:40px'>out</a></body></html>");
+                    $"<a id='out' href='{external}' style='display:block;font-size:40px'>out</a>" +
+                    "<p><b>two</b> <i>words</i></p><p><b>two</b> <i>words</i></p></body></html>");
                 ctx.Response.ContentType = "text/html";
                 ctx.Response.OutputStream.Write(body, 0, body.Length);
                 ctx.Response.Close();
@@ -51,6 +55,22 @@ public class AgentViewTests
             UiThread.WaitFor(() => (bool)ready.GetValue(view), 90, "the agent view's browser");
             UiThread.Run(() => view.LoadUrl(agent));
             UiThread.WaitFor(() => view.WebView.CoreWebView2.DocumentTitle == "Agent page", 30, "the agent page");
+
+            // Find: a phrase over two inline elements, then the previous match where the culture's minus sign is not ASCII.
+            var findField = (TextBox)typeof(FindBar).GetField("_field", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(view.Find);
+            var findCount = (Label)typeof(FindBar).GetField("_count", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(view.Find);
+            UiThread.Run(() => { view.Find.Open(); findField.Text = "two words"; });
+            UiThread.WaitFor(() => findCount.Text == "1 of 2", 15, "the phrase");
+            UiThread.Run(() =>
+            {
+                var culture = Thread.CurrentThread.CurrentCulture;
+                var minus = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
+                minus.NumberFormat.NegativeSign = "\u2212";
+                Thread.CurrentThread.CurrentCulture = minus;
+                try { view.Find.FindPrevious(); } finally { Thread.CurrentThread.CurrentCulture = culture; }
+            });
+            UiThread.WaitFor(() => findCount.Text == "2 of 2", 15, "the previous match");
+            UiThread.Run(() => view.Find.Close());
 
             // The user clicks the link to another host.
             var at = UiThread.Await(() => view.WebView.CoreWebView2.ExecuteScriptAsync(
@@ -137,6 +157,8 @@ public class AgentViewTests
             Assert.Equal(AgentTrust.Verdict.Trusted, trust.Evaluate(host, first, out _, out _));
             Assert.Equal(AgentTrust.Verdict.Changed, trust.Evaluate(host, second, out _, out var previous));
             Assert.Equal(presented.Fingerprint, previous);
+            // A chain the platform accepts does not pass over the pin.
+            Assert.False(AgentTrust.CheckCertificate(new HttpRequestMessage(HttpMethod.Get, $"https://{host}:7800/"), new X509Certificate2(second), null, SslPolicyErrors.None));
         }
         finally { Settings.Agents = saved; }
     }

@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Globalization;
 using System.Text.Json;
 using Microsoft.Web.WebView2.WinForms;
 
@@ -67,7 +68,7 @@ public sealed class FindBar : TableLayoutPanel
       // under a handful of elements, so the style/layout questions are asked once each.
       function collect(root, seen){
         var w=document.createTreeWalker(root, NodeFilter.SHOW_TEXT, { acceptNode: function(n){
-          if (!n.nodeValue || !n.nodeValue.trim()) return NodeFilter.FILTER_REJECT;
+          if (!n.nodeValue) return NodeFilter.FILTER_REJECT;
           var p=n.parentElement; if (!p) return NodeFilter.FILTER_REJECT;
           var v=seen.get(p);
           if (v===undefined){
@@ -379,7 +380,7 @@ public sealed class FindBar : TableLayoutPanel
     /// Engine is embedded in every call, but the page installs it only when window.__brataniaFind
     /// is missing, so a freshly navigated page gets it on first use. Query and scope reach the page
     /// as JSON string literals, so quotes, backslashes and newlines in the field cannot end the
-    /// string. Step is an int, so plain formatting yields a JS number.
+    /// string. Step is an int, formatted with the invariant culture so its minus sign is JS.
     /// </summary>
     string Script(string query, int step)
     {
@@ -387,6 +388,6 @@ public sealed class FindBar : TableLayoutPanel
         return "(function(){"
             + Engine + @"
 return JSON.stringify(window.__brataniaFind.run(" + JsonSerializer.Serialize(query)
-            + ", " + JsonSerializer.Serialize(_scope) + ", " + step + "));})()";
+            + ", " + JsonSerializer.Serialize(_scope) + ", " + step.ToString(CultureInfo.InvariantCulture) + "));})()";
     }
 }
