@@ -50,7 +50,8 @@ public sealed class BrowserPaneJobTests : IDisposable
                 : "<html><head><title>Form page</title></head><body style='margin:0'>" +
                   "<div style='background:#e00000;height:120px'></div><h1>Hello pane</h1>" +
                   "<button onclick=\"document.getElementById('out').textContent='clicked'\">Press</button><p id='out'></p>" +
-                  "<form action='/done'><input name='q' placeholder='Query'></form></body></html>";
+                  "<form action='/done'><input name='q' placeholder='Query'></form>" +
+                  "<form action='/done'><textarea name='q' placeholder='Note'></textarea></form></body></html>";
             var bytes = Encoding.UTF8.GetBytes(html);
             c.Response.ContentType = "text/html; charset=utf-8";
             c.Response.OutputStream.Write(bytes, 0, bytes.Length);
@@ -88,6 +89,10 @@ public sealed class BrowserPaneJobTests : IDisposable
             var input = elements.First(e => (string)e["name"] == "Query");
             Send(http, HttpMethod.Post, $"/session/{id}/click", $"{{\"ref\":\"{button["ref"]}\"}}");
             Assert.Contains("clicked", (string)Send(http, HttpMethod.Get, $"/session/{id}/text")["text"]);
+            // Enter in a text area is a line break: its form is not sent.
+            var note = elements.First(e => (string)e["name"] == "Note");
+            Send(http, HttpMethod.Post, $"/session/{id}/type", $"{{\"ref\":\"{note["ref"]}\",\"text\":\"line\"}}");
+            Assert.Equal(_base, (string)Send(http, HttpMethod.Post, $"/session/{id}/key", "{\"key\":\"Enter\"}")["url"]);
             var typed = Send(http, HttpMethod.Post, $"/session/{id}/type", $"{{\"ref\":\"{input["ref"]}\",\"text\":\"pane\",\"submit\":true}}");
             Assert.EndsWith("/done?q=pane", (string)typed["url"]);
             Assert.Contains("Got pane", (string)Send(http, HttpMethod.Get, $"/session/{id}/text")["text"]);

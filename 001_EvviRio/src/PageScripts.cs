@@ -92,19 +92,20 @@ public static class PageScripts
     /// <summary>
     /// Keys missing from the codes table still fire with keyCode 0, so pages that only read the
     /// legacy keyCode will not react to them. Enter submits the focused element's form unless a
-    /// keydown handler cancelled it.
+    /// keydown handler cancelled it or the element is a text area, where Enter is a line break.
     /// </summary>
     public static string Key(string key) => @"(function(){ const el=document.activeElement||document.body; const k=" + Json(key) + @"; const codes={Enter:13,Escape:27,Tab:9,Backspace:8,ArrowDown:40,ArrowUp:38,ArrowLeft:37,ArrowRight:39,' ':32};
   const opts={key:k,code:k,keyCode:codes[k]||0,bubbles:true,cancelable:true};
   const prevented=!el.dispatchEvent(new KeyboardEvent('keydown',opts)); el.dispatchEvent(new KeyboardEvent('keyup',opts));
-  if (k==='Enter'&&!prevented&&el.form) { if (el.form.requestSubmit) el.form.requestSubmit(); else el.form.submit(); }
+  if (k==='Enter'&&!prevented&&el.form&&el.tagName!=='TEXTAREA') { if (el.form.requestSubmit) el.form.requestSubmit(); else el.form.submit(); }
   return JSON.stringify({ok:true}); })()";
 
     /// <summary>
     /// Returns the new scrollY with the page height and viewport height, so the caller can tell
-    /// when further scrolling will not move the page.
+    /// when further scrolling will not move the page. The offsets are formatted with the
+    /// invariant culture, so a negative one keeps a minus sign JS reads.
     /// </summary>
-    public static string Scroll(int dx, int dy) => $"(function(){{ window.scrollBy({dx},{dy}); return JSON.stringify({{ok:true,scrollY:Math.round(scrollY),height:Math.round(document.documentElement.scrollHeight),viewport:innerHeight}}); }})()";
+    public static string Scroll(int dx, int dy) => FormattableString.Invariant($"(function(){{ window.scrollBy({dx},{dy}); return JSON.stringify({{ok:true,scrollY:Math.round(scrollY),height:Math.round(document.documentElement.scrollHeight),viewport:innerHeight}}); }})()");
 
     /// <summary>JSON-encodes a value (to splice it into the JS template above).</summary>
     public static string Json(object? v)
