@@ -165,6 +165,7 @@ public class LocalAgentTests : IClassFixture<StandIn>
     [InlineData("agent2.test:18670", "https://agent2.test:18670/ui/", "agent2.test", "https://agent2.test:18670")]
     [InlineData(" http://h/ui/#/chat/1 ", "http://h/ui/#/chat/1", "h", "http://h")]
     [InlineData("https://h:1/", "https://h:1/ui/", "h", "https://h:1")]
+    [InlineData("uihost:7800", "https://uihost:7800/ui/", "uihost", "https://uihost:7800")]
     public void NormalizeAndApiBase(string raw, string url, string label, string apiBase)
     {
         var e = AgentEntry.Normalize(raw);

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Reflection;
 using EvviRio;
 using Microsoft.Web.WebView2.Core;
 
@@ -30,6 +31,29 @@ public class SettingsTests
         Assert.DoesNotContain(BrowserCertificateStore.Shared.Records, r => r.Origin == cert.Origin);
         UiThread.WaitFor(() => Application.OpenForms.OfType<SettingsWindow>().Single().Controls.Find("forget " + cert.Origin.Address, true).Length == 0,
             what: "the certificate list to follow the store");
+    }
+
+    [Fact]
+    public void AnUnreadableSettingsFileIsKeptAsideByTheNextSave()
+    {
+        var store = typeof(Settings).GetField("_s", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var loaded = store.GetValue(null);
+        var path = Path.Combine(Settings.SettingsDir, "settings.json");
+        const string text = "{\"agents\":[{\"label\":\"Work\",\"url\":\"https://w.test/ui/\"}],\"maxAgentTabs\":\"many\"}";
+        Directory.CreateDirectory(Settings.SettingsDir);
+        File.WriteAllText(path, text);
+        store.SetValue(null, null);   // read again, as at the next start
+        try
+        {
+            Settings.AppearanceMode = "dark";
+            Assert.Equal(text, File.ReadAllText(path + ".unreadable"));
+        }
+        finally
+        {
+            store.SetValue(null, loaded);
+            Settings.AppearanceMode = "light";
+            File.Delete(path + ".unreadable");
+        }
     }
 
     [Theory]

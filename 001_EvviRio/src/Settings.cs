@@ -30,10 +30,18 @@ public sealed class AgentEntry : IEquatable<AgentEntry>
         get
         {
             var u = Url;
-            var i = u.IndexOf("/ui", StringComparison.Ordinal);
+            var i = UiPathAt(u);
             if (i >= 0) u = u.Substring(0, i);
             return u.Trim('/');
         }
+    }
+
+    /// <summary>Where the <c>/ui</c> segment starts, looked for after the scheme's "://" so a
+    /// host whose name begins with "ui" is not taken for it; -1 when there is none.</summary>
+    static int UiPathAt(string url)
+    {
+        var scheme = url.IndexOf("://", StringComparison.Ordinal);
+        return url.IndexOf("/ui", scheme < 0 ? 0 : scheme + 3, StringComparison.Ordinal);
     }
 
     /// <summary>The host, for the certificate pin's key and the browser's own host match.</summary>
@@ -49,7 +57,7 @@ public sealed class AgentEntry : IEquatable<AgentEntry>
     {
         var url = (raw ?? "").Trim();
         if (!url.StartsWith("http", StringComparison.OrdinalIgnoreCase)) url = "https://" + url;
-        if (!url.Contains("/ui", StringComparison.Ordinal)) url = url.Trim('/') + "/ui/";
+        if (UiPathAt(url) < 0) url = url.Trim('/') + "/ui/";
         // When the URL cannot be parsed, the whole string is used as the label instead of a host.
         var host = Uri.TryCreate(url, UriKind.Absolute, out var u) ? u.Host : url;
         return new AgentEntry { Label = string.IsNullOrEmpty(label) ? host : label, Url = url };
@@ -121,6 +129,8 @@ public static class Settings
 
     static readonly string SettingsPath = Path.Combine(SettingsDir, "settings.json");
     static Store? _s;
+    /// <summary>Set when settings.json is there but cannot be read: the next Save keeps it aside.</summary>
+    static bool _unreadable;
 
     static Store S
     {
@@ -136,9 +146,9 @@ public static class Settings
                     if (File.Exists(SettingsPath))
                         _s = JsonSerializer.Deserialize<Store>(File.ReadAllText(SettingsPath));
                 }
-                catch { }
-                // An unreadable or corrupt file leaves defaults in place, and the next Save
-                // overwrites it.
+                catch { _unreadable = true; }
+                // An unreadable or corrupt file leaves defaults in place, and the next Save first
+                // copies it to settings.json.unreadable, so its agents, pins and preferences are kept.
                 return _s ?? (_s = new Store());
             }
         }
@@ -156,6 +166,8 @@ public static class Settings
                 // mid-write never leaves a half-written settings.json. Any failure is swallowed
                 // and that change is lost.
                 File.WriteAllText(tmp, JsonSerializer.Serialize(S, new JsonSerializerOptions { WriteIndented = true }));
+                if (_unreadable && File.Exists(SettingsPath)) File.Copy(SettingsPath, SettingsPath + ".unreadable", true);
+                _unreadable = false;
                 File.Move(tmp, SettingsPath, true);
             }
             catch { }
