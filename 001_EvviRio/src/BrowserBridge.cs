@@ -156,6 +156,7 @@ public sealed class BrowserBridge
             if (string.IsNullOrEmpty(agent) || !Uri.TryCreate(agent + "/ui/api/browser-bridge/poll", UriKind.Absolute, out var url))
             {
                 SetConnected(false, "no agent configured");
+                _lastPollCompleted = DateTime.UtcNow;   // an idle wait, not a stall
                 if (!await Wait(5, ct)) return;
                 continue;
             }
@@ -168,6 +169,7 @@ public sealed class BrowserBridge
                 // No Bratania session means no identity to carry, so there is
                 // nothing for this to do - not a fault to report.
                 SetConnected(false, "not signed in to the agent");
+                _lastPollCompleted = DateTime.UtcNow;   // an idle wait, not a stall
                 if (!await Wait(3, ct)) return;
                 continue;
             }

@@ -114,8 +114,9 @@ public sealed class BrowserDownloads
     {
         if (op.State == CoreWebView2DownloadState.InProgress) { OnChange(); return; }
         record.Bytes = op.BytesReceived;
-        // Clearing Operation is what takes the record out of Active; the byte count has to be read
-        // before this.
+        if (op.TotalBytesToReceive is ulong total) record.Total = (long)total;
+        // Clearing Operation is what takes the record out of Active; the byte counts have to be
+        // read before this.
         record.Operation = null;
         if (op.State == CoreWebView2DownloadState.Completed)
         {
