@@ -125,6 +125,16 @@ public class SetupTests
     }
 
     [Fact]
+    public void AFolderWithOtherFilesIsRefusedAndKept()
+    {
+        var dir = NewDir();
+        File.WriteAllText(Path.Combine(dir, "notes.txt"), "mine");
+        Assert.Equal(1, Run(SetupWith(NewDir(), ("Bratania.exe", AppExe)), Path.Combine(dir, "home"), "/silent", "/dir", dir));
+        Assert.Equal("mine", File.ReadAllText(Path.Combine(dir, "notes.txt")));
+        Assert.False(File.Exists(Path.Combine(dir, "Bratania.exe")));
+    }
+
+    [Fact]
     public void WithoutAPayloadTheSilentRunExitsWithTwo()
     {
         var dir = NewDir();

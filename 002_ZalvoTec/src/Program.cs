@@ -93,6 +93,10 @@ static class Program
         // the install folder rather than children inside it.
         target = Path.TrimEndingDirectorySeparator(Path.GetFullPath(target));
         var parent = Path.GetDirectoryName(target) ?? throw new InvalidOperationException("bad install folder: " + target);
+        // The folder is moved aside and deleted below, so only an earlier install or an empty
+        // folder may be the target; another folder's files are not the installer's to remove.
+        if (Directory.Exists(target) && !File.Exists(Path.Combine(target, ExeName)) && Directory.EnumerateFileSystemEntries(target).Any())
+            throw new InvalidOperationException("the folder already holds other files; pick an empty folder or a new one: " + target);
 
         status("Closing a running copy…");
         CloseRunningApp();
