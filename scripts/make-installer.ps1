@@ -5,8 +5,8 @@ $root = Split-Path -Parent $PSScriptRoot
 $app = Join-Path $root 'out/app'
 $setup = Join-Path $root 'out/setup'
 if (Test-Path $app) { Remove-Item -Recurse -Force $app }
-dotnet build (Join-Path $root '001_EvviRio/Bratania.csproj') -c Release -o $app -nologo -v q
+dotnet build (Join-Path $root 'EvviRio/Bratania.csproj') -c Release -o $app -nologo -v q
 if ($LASTEXITCODE) { exit $LASTEXITCODE }
-dotnet build (Join-Path $root '002_ZalvoTec/AlleVel.csproj') -c Release -o $setup -nologo -v q "-p:AppDir=$app"
+dotnet build (Join-Path $root 'ZalvoTec/AlleVel.csproj') -c Release -o $setup -nologo -v q "-p:AppDir=$app"
 if ($LASTEXITCODE) { exit $LASTEXITCODE }
 Write-Host "Setup program: $(Join-Path $setup 'AlleVel.exe')"

@@ -3,8 +3,8 @@
 # Uses $DISPLAY when there is one, else a virtual display (Xvfb).
 set -eu
 cd "$(dirname "$0")/.."
-dotnet build 001_EvviRio/Bratania.csproj -v q -nologo >/dev/null
+dotnet build EvviRio/Bratania.csproj -v q -nologo >/dev/null
 export MONO_IOMAP=all PATH="$PWD/stubs/bin:$PATH"
-app=001_EvviRio/bin/Debug/net48/Bratania.exe
+app=EvviRio/bin/Debug/net48/Bratania.exe
 if [ -n "${DISPLAY:-}" ]; then exec mono "$app" "$@"; fi
 exec xvfb-run -a -s "-screen 0 1600x1000x24" mono "$app" "$@"
