@@ -111,9 +111,9 @@ static class Program
         try
         {
             status("Unpacking…");
-            Extract(staging, pct => progress(pct));
+            Extract(staging, progress);
 
-            // The archive holds one top folder; point at it if that is what arrived.
+            // The archive holds the app's files at its top.
             var source = staging;
             // Falls back to the first subfolder that holds the exe, so an archive zipped with its
             // top folder still installs. If none does, the check below rejects it.

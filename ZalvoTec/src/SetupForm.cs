@@ -83,8 +83,8 @@ internal sealed class SetupForm : Form
         browse.Click += (_, _) =>
         {
             using var f = new FolderBrowserDialog { SelectedPath = _dir.Text, Description = "Where should Bratania Agent go?" };
-            // Appends the app's own folder name. The install moves the whole target folder aside,
-            // so picking a folder with other files in it would otherwise carry them away with it.
+            // Appends the app's own folder name, as the install refuses a folder that holds other
+            // files.
             if (f.ShowDialog(this) == DialogResult.OK) _dir.Text = Path.Combine(f.SelectedPath, "Bratania Agent");
         };
         var row = new TableLayoutPanel { ColumnCount = 2, RowCount = 1, AutoSize = true, AutoSizeMode = GrowAndShrink, MinimumSize = new Size(wide, 0), Margin = new Padding(0, 0, 0, 10) };
