@@ -150,10 +150,10 @@ public class AgentViewTests
         try
         {
             Assert.Equal(AgentTrust.Verdict.NeedsApproval, trust.Evaluate(host, first, out var presented, out _));
-            Assert.Equal(presented, trust.TakePending(host));
+            Assert.Equal(presented, trust.PeekPending(host));
 
             trust.Approve(presented);
-            Assert.Null(trust.TakePending(host));
+            Assert.Null(trust.PeekPending(host));
             Assert.Equal(AgentTrust.Verdict.Trusted, trust.Evaluate(host, first, out _, out _));
             Assert.Equal(AgentTrust.Verdict.Changed, trust.Evaluate(host, second, out _, out var previous));
             Assert.Equal(presented.Fingerprint, previous);

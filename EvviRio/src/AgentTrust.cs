@@ -42,7 +42,7 @@ public sealed class AgentTrust {
     /// <summary>
     /// Judge a certificate handshake.
     /// Trusted       → complete it. Loopback, or the host is pinned at this fingerprint.
-    /// NeedsApproval → refuse, but remember it (<see cref="TakePending"/>) so the
+    /// NeedsApproval → refuse, but remember it (<see cref="PeekPending"/>) so the
     ///                 console's "Trust" button can pin the host.
     /// Changed       → refuse: the host is pinned at a different certificate (or the
     ///                 loopback agent serves another one); <paramref name="previous"/>
@@ -69,7 +69,7 @@ public sealed class AgentTrust {
         if (pinned != null) {
             if (pinned == fp) return Verdict.Trusted;
             previous = pinned;
-            // The new certificate is remembered even on a pinned host, so TakePending can return
+            // The new certificate is remembered even on a pinned host, so PeekPending can return
             // it and Approve would overwrite the old pin.
             Remember(presented);
             return Verdict.Changed;   // pinned host, different certificate: refuse
@@ -84,7 +84,7 @@ public sealed class AgentTrust {
 
     private void Remember(Presented p) { lock (_gate) _pending[p.Host] = p; }
 
-    public Presented? TakePending(string host) {
+    public Presented? PeekPending(string host) {
         if (string.IsNullOrEmpty(host)) return null;
         // Looking up does not remove the entry; only Approve clears it, and a later Remember for
         // the same host replaces it.
@@ -116,7 +116,7 @@ public sealed class AgentTrust {
     public static bool CheckCertificate(HttpRequestMessage req, X509Certificate2? cert,
                                         X509Chain? chain, SslPolicyErrors errors) {
         // With no request URI the host is empty: it is not loopback and has no pin, so the
-        // certificate ends up pending under the empty key, which TakePending refuses to look up.
+        // certificate ends up pending under the empty key, which PeekPending refuses to look up.
         string host = req?.RequestUri?.Host ?? "";
 
         // A chain the platform accepts passes only on a host with no pin: a pinned host has to

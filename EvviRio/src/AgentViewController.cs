@@ -12,7 +12,7 @@ using Microsoft.Web.WebView2.WinForms;
 namespace EvviRio;
 
 /// <summary>
-/// The main view, maps to <c>AgentViewController</c>: the one embedded WebView2 pointed at
+/// The main view: the one embedded WebView2 pointed at
 /// the active agent, plus the direct-manipulation chrome above it (bridge dot, agent popup
 /// with +/-, config menu, reload, update pill, pane toggle).
 /// </summary>
@@ -167,20 +167,20 @@ public sealed class AgentViewController : UserControl
     /// </summary>
     private Control BuildZoomPill()
     {
-        void Seg(Button d, string text, Font? font, int width, string tip, Action act)
+        void Seg(Button button, string text, Font? font, int width, string tip, Action act)
         {
-            d.Text = text;
-            if (font != null) d.Font = font;
-            d.FlatStyle = FlatStyle.Flat;
-            d.FlatAppearance.BorderColor = SystemColors.ControlDark;
-            d.BackColor = SystemColors.Control;
-            d.MinimumSize = new Size(LogicalToDeviceUnits(width), LogicalToDeviceUnits(24));
-            d.Size = d.MinimumSize;
-            d.Margin = new Padding(0, 1, 0, 1);
-            d.TabStop = false;
-            d.UseMnemonic = false;   // "%" is a literal, not an accelerator
-            d.Click += (_, _) => act();
-            _tips.SetToolTip(d, tip);
+            button.Text = text;
+            if (font != null) button.Font = font;
+            button.FlatStyle = FlatStyle.Flat;
+            button.FlatAppearance.BorderColor = SystemColors.ControlDark;
+            button.BackColor = SystemColors.Control;
+            button.MinimumSize = new Size(LogicalToDeviceUnits(width), LogicalToDeviceUnits(24));
+            button.Size = button.MinimumSize;
+            button.Margin = new Padding(0, 1, 0, 1);
+            button.TabStop = false;
+            button.UseMnemonic = false;   // "%" is a literal, not an accelerator
+            button.Click += (_, _) => act();
+            _tips.SetToolTip(button, tip);
         }
 
         var f = new Font("Segoe MDL2 Assets", 9f);
@@ -307,7 +307,7 @@ public sealed class AgentViewController : UserControl
             OpenInBrowserPane?.Invoke(ev.Uri);
         };
 
-        // window.open and target="_blank" — same policy as a link click above.
+        // window.open and target="_blank".
         core.NewWindowRequested += (_, ev) =>
         {
             // The event is always marked handled, so WebView2 never opens a popup window. An empty
@@ -343,8 +343,7 @@ public sealed class AgentViewController : UserControl
         // configured agent host, everything else is denied. Never saved in the profile.
         core.PermissionRequested += (_, ev) =>
         {
-            var kind = ev.PermissionKind;
-            if (kind is not (CoreWebView2PermissionKind.Microphone or CoreWebView2PermissionKind.Camera)) return;
+            if (ev.PermissionKind is not (CoreWebView2PermissionKind.Microphone or CoreWebView2PermissionKind.Camera)) return;
             var host = Uri.TryCreate(ev.Uri, UriKind.Absolute, out var u) ? u.Host : "";
             // The camera is always denied. The microphone is allowed only for a loopback host or
             // the configured agent host, compared without case. An unparsable URI gives host "",
@@ -637,9 +636,7 @@ public sealed class AgentViewController : UserControl
         // A certificate failure with a pending trust decision for this host asks the user.
         if (cert)
         {
-            // TakePending removes the pending entry for this host. Each presented certificate
-            // therefore prompts at most once per failed load.
-            var pending = AgentTrust.Shared.TakePending(host);
+            var pending = AgentTrust.Shared.PeekPending(host);
             if (pending != null)
             {
                 AskToTrust(pending);

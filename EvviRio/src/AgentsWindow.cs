@@ -15,7 +15,7 @@ namespace EvviRio;
 /// </summary>
 public sealed class AgentsWindow : Form
 {
-    /// <summary>Load the agent at this row in the main window - which applies it and closes this.</summary>
+    /// <summary>Load the agent at this row in the main window, which applies it.</summary>
     public Action<int>? OnConnect;
 
     /// <summary>Add a new agent (Add Agent dialog), owned by this window.</summary>
@@ -464,7 +464,7 @@ public sealed class AgentsWindow : Form
             // outage. The certificate counts as changed only when a pinned fingerprint exists and
             // differs; with no pin it is just not approved yet.
             if (e.HttpRequestError == HttpRequestError.SecureConnectionError &&
-                AgentTrust.Shared.TakePending(a.Host) is { } pending)
+                AgentTrust.Shared.PeekPending(a.Host) is { } pending)
             {
                 var pinned = Settings.PinnedFingerprint(a.Host);
                 return pinned is not null && pinned != pending.Fingerprint
@@ -497,8 +497,7 @@ public sealed class AgentsWindow : Form
         try
         {
             using var doc = JsonDocument.Parse(text);
-            var ok = doc.RootElement.ValueKind == JsonValueKind.Object;
-            return ok;
+            return doc.RootElement.ValueKind == JsonValueKind.Object;
         }
         catch
         {
