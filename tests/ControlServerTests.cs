@@ -74,7 +74,7 @@ public class ControlServerTests
                 return tab.Id;
             }).ToList());
             var user = UiThread.Run(() => { pane.OpenUserTab("about:blank"); return pane.Tabs.Last().Id; });
-            UiThread.Run(() => pane.AgentTouched(pane.Tab(ids[4])!, foreground: true));
+            UiThread.Run(() => pane.AgentTouched(pane.Tab(ids[4])!, explicitSession: true));
             Assert.Equal(new[] { ids[2], ids[3], ids[4], user }, UiThread.Run(() => pane.Tabs.Select(t => t.Id).ToArray()));
             Assert.Equal(3, UiThread.Run(() => pane.AgentTabCount));
             Assert.Contains("tab limit (3)", (string)Call(server, "GET", $"/session/{ids[0]}/read", "c1").Body["error"]);

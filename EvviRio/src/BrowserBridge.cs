@@ -51,7 +51,7 @@ public sealed class BrowserBridge
     private string _lastProblem = "";
 
     /// <summary>The agent's per-client rule reads this header, so per-client back-off
-    /// cannot cost the client a back-off it did not earn (SPEC.md, 2.17.7).</summary>
+    /// cannot cost the client a back-off it did not earn.</summary>
     public string ClientId { get; } = Settings.BridgeClientId;
 
     /// <param name="server">The same dispatcher the loopback port uses, so the request
@@ -188,7 +188,7 @@ public sealed class BrowserBridge
                     using var req = new HttpRequestMessage(HttpMethod.Get, url);
                     req.Headers.TryAddWithoutValidation("Cookie", cookie);
                     // The agent answers only a request that can carry this header -
-                    // one an HTML form cannot (SPEC.md 2.17.2).
+                    // one an HTML form cannot.
                     req.Headers.TryAddWithoutValidation("X-Bratania-Bridge-Ack", "1");
                     req.Headers.TryAddWithoutValidation("X-Bratania-Bridge-Client", ClientId);
                     resp = await _http.SendAsync(req, HttpCompletionOption.ResponseContentRead, poll.Token);
@@ -286,7 +286,7 @@ public sealed class BrowserBridge
     }
 
     /// <summary>Decide what one acknowledgement answer means. Kept free of the network so the
-    /// classification is testable (SPEC.md 2.18.5).</summary>
+    /// classification is testable.</summary>
     public static AckVerdict Verdict(int status, string body, bool error)
     {
         // Transport errors never count as acceptance, so an unsure claim never leads to performing
@@ -385,30 +385,30 @@ public sealed class BrowserBridge
         // bodyJson is spliced in raw, so it must already be valid JSON; the id goes through
         // JsonString so that quotes in it stay escaped.
         var payload = "{\"id\":" + JsonString(id) + ",\"status\":" + status + ",\"body\":" + bodyJson + "}";
-        var (rc, rb, reply) = await PostAsync("/ui/api/browser-bridge/reply", payload);
-        if (ReplyShouldRetry(rc, reply != null, attempt))
+        var (replyStatus, replyBody, replyError) = await PostAsync("/ui/api/browser-bridge/reply", payload);
+        if (ReplyShouldRetry(replyStatus, replyError != null, attempt))
         {
             ControlServer.LogLine("[bridge] reply to job " + id + " failed ("
-                + (reply?.Message ?? "HTTP " + rc) + "), attempt " + attempt + " - retrying");
+                + (replyError?.Message ?? "HTTP " + replyStatus) + "), attempt " + attempt + " - retrying");
             // Recursion depth is bounded by ReplyShouldRetry's attempt cap.
             await Task.Delay(ReplyBackoff(attempt));
             await ReplyAsync(id, status, bodyJson, attempt + 1);
         }
-        else if (reply != null || rc != 200)
+        else if (replyError != null || replyStatus != 200)
         {
             // Gave up. The job must not be answered twice, and there is nothing
             // that can be retried from here - say so rather than dying in silence.
             ControlServer.LogLine("[bridge] reply to job " + id + " lost ("
-                + (reply?.Message ?? "HTTP " + rc) + ") - the agent will time out on it");
+                + (replyError?.Message ?? "HTTP " + replyStatus) + ") - the agent will time out on it");
         }
         // The agent had already given up and handled it itself. Not a fault.
-        else if (Verdict(rc, rb, false) == AckVerdict.Withdrawn)
+        else if (Verdict(replyStatus, replyBody, false) == AckVerdict.Withdrawn)
             ControlServer.LogLine("[bridge] reply to job " + id + " came too late - the agent had given up on it");
     }
 
     /// <summary>POST JSON to the agent with the host's own login. Returns the status, the body
     /// the agent answered with, and the error if the call did not complete. The body matters:
-    /// a 200 that says what the agent decided is not the same answer as a blank one (SPEC.md 2.18.5).</summary>
+    /// a 200 that says what the agent decided is not the same answer as a blank one.</summary>
     private async Task<(int status, string body, Exception? error)> PostAsync(string path, string json)
     {
         var agent = Base;

@@ -67,7 +67,7 @@ public sealed class BrowserCertificatePrompts
     BrowserCertificateRequest _active;
     Form _dialog;
 
-    /// <summary>The window that owns the concurrent dialog, if one is selected at decision time.</summary>
+    /// <summary>The window that owns the current dialog, if one is selected at decision time.</summary>
     public Func<Form> Window = () => null;
 
     public void Enqueue(BrowserCertificateRequest request)

@@ -190,7 +190,7 @@ public sealed class BrowserDownloads
     /// <summary>True while at least one download of this tab is still in progress.</summary>
     public bool HasActive => Active.Any();
 
-    /// <summary>The tab itself went away (or left this page, which fires the same navigation event).</summary>
+    /// <summary>The tab itself went away.</summary>
     public void CancelAll()
     {
         foreach (var r in Cancel("The tab was closed."))
@@ -215,7 +215,7 @@ public sealed class BrowserDownloads
     }
 
     /// <summary>
-    /// Called on quit, after the WebViews are gone. Whatever a site saved there is
+    /// Called on quit, before the WebViews are disposed. Whatever a site saved there is
     /// its own business; a download the user never got to see the end of is not. Removal is retried for a moment,
     /// then left to the startup sweep: the app must not hang on a file Defender still holds.
     /// </summary>

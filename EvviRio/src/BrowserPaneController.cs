@@ -247,10 +247,10 @@ public sealed class BrowserPaneController : UserControl
     /// An agent acted in the tab: it counts as touched, its conversation hears of it, and the tab
     /// limit is applied (never to this tab). Returns whether the pane opened.
     /// </summary>
-    public bool AgentTouched(BrowserTab tab, bool foreground)
+    public bool AgentTouched(BrowserTab tab, bool explicitSession)
     {
         tab.LastTouched = DateTime.UtcNow;
-        var opened = OnAgentActivity?.Invoke(tab.Owner?.Key, foreground) ?? false;
+        var opened = OnAgentActivity?.Invoke(tab.Owner?.Key, explicitSession) ?? false;
         // A pane that just opened for this activity, or one with nothing in front, shows what the
         // agent is doing.
         if ((opened || _current == null) && VisibleTabs().Contains(tab)) Select(tab);
@@ -300,18 +300,18 @@ public sealed class BrowserPaneController : UserControl
     /// Moves the drawn cursor onto the target (found with <see cref="PageScripts.Locate"/>),
     /// then proceeds. Proceeds at once when the cursor is off or the target is not found.
     /// </summary>
-    public void CursorApproach(BrowserTab tab, Dictionary<string, object> target, bool submitting, Action proceed)
+    public void CursorApproach(BrowserTab tab, Dictionary<string, object> target, bool typing, Action proceed)
     {
         if (!Settings.ShowAgentCursor || tab.View.CoreWebView2 == null) { proceed(); return; }
-        _ = ApproachAsync(tab, target, submitting, proceed);
+        _ = ApproachAsync(tab, target, typing, proceed);
     }
 
-    async Task ApproachAsync(BrowserTab tab, Dictionary<string, object> target, bool submitting, Action proceed)
+    async Task ApproachAsync(BrowserTab tab, Dictionary<string, object> target, bool typing, Action proceed)
     {
         PointF? to = null;
         try
         {
-            var json = await tab.View.CoreWebView2!.ExecuteScriptAsync(PageScripts.Locate(target!, submitting));
+            var json = await tab.View.CoreWebView2!.ExecuteScriptAsync(PageScripts.Locate(target!, typing));
             var found = Json.ParseObject(JsonSerializer.Deserialize<string>(json));
             if (Json.Bool(found, "ok") && Json.Num(found, "x") is { } x && Json.Num(found, "y") is { } y)
             {

@@ -502,7 +502,7 @@ public sealed class BrowserTab
         ["state"] = state,
         ["needs_user_approval"] = state == "certificate_approval_required",
         ["error"] = message,
-        ["url"] = (object)_mainRequestUri ?? Url,
+        ["url"] = _mainRequestUri ?? Url,
     };
 
     // Short grace: a navigation from the just-finished command has time to start and load, without

@@ -56,7 +56,7 @@ public sealed class ControlServer
         try
         {
             listener = new TcpListener(IPAddress.Loopback, Port);
-            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, false);
+            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
             listener.Start();
         }
         catch (Exception e)
@@ -360,7 +360,7 @@ public sealed class ControlServer
             if (method == "POST" && parts.Length == 1 && parts[0] == "session")
             {
                 var tab = pane.CreateTab(null, null, caller, activate: false, revealPane: false);
-                pane.AgentTouched(tab, foreground: true);
+                pane.AgentTouched(tab, explicitSession: true);
                 var track = Tracking(tab, caller, reply);
                 var target = Json.Str(json, "url");
                 if (!string.IsNullOrEmpty(target))
@@ -440,7 +440,7 @@ public sealed class ControlServer
                 // claims it for the calling conversation.
                 if (parts[2] == "navigate" && tab.Owner == null && caller != null)
                     tab.Owner = caller;
-                pane.AgentTouched(tab, foreground: false);
+                pane.AgentTouched(tab, explicitSession: false);
                 Handle(parts[2], method, tab, json, query,
                     Tracking(tab, caller, reply));
                 return;
@@ -526,7 +526,7 @@ public sealed class ControlServer
                 else if (cs != null) target["selector"] = cs;
                 else if (cx != null && cy != null) { target["x"] = cx.Value; target["y"] = cy.Value; }
                 else { reply(400, Err("click needs ref, selector or x/y")); return; }
-                pane.CursorApproach(tab, target, submitting: false, proceed: () =>
+                pane.CursorApproach(tab, target, typing: false, proceed: () =>
                     EvalJsonAsync(tab, PageScripts.Click(target), res =>
                         tab.Settle(() =>
                         {
@@ -549,7 +549,7 @@ public sealed class ControlServer
                 var clear = Json.Bool(json, "clear", true);
                 // Approach the field with the cursor, type through the page
                 // script, then settle (longer after a submit) and report the URL.
-                pane.CursorApproach(tab, target, submitting: true, proceed: () =>
+                pane.CursorApproach(tab, target, typing: true, proceed: () =>
                     EvalJsonAsync(tab, PageScripts.Type(target, text, submit, clear),
                                   res => tab.Settle(() =>
                                   {
@@ -576,23 +576,7 @@ public sealed class ControlServer
                 break;
 
             case "read":
-                EvalJsonAsync(tab, """
-                    (function(){
-                      const sel='a[href],button,input,select,textarea,[role=button],[role=link],[role=tab],[role=menuitem],[role=checkbox],[onclick],[contenteditable=true],summary';
-                      document.querySelectorAll('[data-vx-ref]').forEach(e=>e.removeAttribute('data-vx-ref'));
-                      const out=[]; let i=0;
-                      for (const el of document.querySelectorAll(sel)) {
-                        const r=el.getBoundingClientRect(); if (!r.width||!r.height) continue;
-                        const cs=getComputedStyle(el); if (cs.visibility==='hidden'||cs.display==='none') continue;
-                        if (r.bottom<0||r.top>innerHeight*3) continue;
-                        i++; const ref='ref_'+i; el.setAttribute('data-vx-ref',ref);
-                        const name=(el.getAttribute('aria-label')||el.getAttribute('placeholder')||el.getAttribute('title')||(el.tagName==='INPUT'?el.value:'')||el.innerText||el.textContent||'').trim().replace(/\s+/g,' ').slice(0,90);
-                        out.push({ref, tag:el.tagName.toLowerCase(), type:el.getAttribute('type')||'', role:el.getAttribute('role')||'', name, href:el.href||'', x:Math.round(r.left+r.width/2), y:Math.round(r.top+r.height/2)});
-                        if (out.length>=400) break;
-                      }
-                      return JSON.stringify({url:location.href,title:document.title,scrollY:Math.round(scrollY),height:Math.round(document.documentElement.scrollHeight),elements:out});
-                    })()
-                    """, res => reply(200, res));
+                EvalJsonAsync(tab, PageScripts.Read, res => reply(200, res));
                 break;
 
             case "text":
@@ -766,10 +750,10 @@ public sealed class ControlServer
                 int iw, ih;
                 using (var img = Drawing.Image.FromStream(stream))
                 {
-                    if (want is { } want2 && img.Width > want2)
+                    if (want is { } width && img.Width > width)
                     {
-                        iw = (int)Math.Round(want2);
-                        ih = Math.Max(1, (int)Math.Round(img.Height * (want2 / img.Width)));
+                        iw = (int)Math.Round(width);
+                        ih = Math.Max(1, (int)Math.Round(img.Height * (width / img.Width)));
                         bytes = Resize(img, iw, ih, jpeg);
                     }
                     else
