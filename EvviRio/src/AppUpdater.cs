@@ -45,12 +45,9 @@ namespace EvviRio { public sealed class AppUpdater {
             // same percent never reaches the UI.
             if (_phase == value) return;
             _phase = value;
-            // Capture the value before posting, so the callback sees this phase even if another is
-            // set before it runs.
-            var p = value;
             // Listeners are always invoked through Ui.Post, even when the phase changes on a
             // background continuation.
-            Ui.Post(() => OnPhase?.Invoke(p));
+            Ui.Post(() => OnPhase?.Invoke(value));
         }
     }
     public Release? Current { get; private set; }

@@ -899,7 +899,7 @@ namespace EvviRio
                 return;
             }
             Settings.BrowserPaneOpenedBefore = true;
-            if ((share ?? (firstOpen ? 0.6 : (double?)null)) is { } wanted)
+            if ((share ?? (firstOpen ? 0.6 : null)) is { } wanted)
             {
                 SetBrowserShare(wanted);
             }
@@ -984,8 +984,8 @@ namespace EvviRio
             _ = view.DropDownItems.Add(Item("Toggle Browser Pane", (_, _) => ToggleBrowserPane(), Keys.Control | Keys.B));
             _ = view.DropDownItems.Add(Item("Browser: 60% of the Window", (_, _) => GiveBrowserRoom(0.6), Keys.Control | Keys.Shift | Keys.B));
             _ = view.DropDownItems.Add(Item("Browser: Half the Window", (_, _) => GiveBrowserRoom(0.5)));
-            // Item disables entries that have no handler, so the item is enabled again after the
-            // Click handler is attached below.
+            // Item disables entries that have no handler, so the item is enabled again here and its
+            // Click handler attached below.
             var cursor = Item("Show Agent Cursor", null);
             cursor.Enabled = true;
             cursor.Checked = Settings.ShowAgentCursor;
@@ -1104,42 +1104,42 @@ namespace EvviRio
         /// </summary>
         private void RebuildAgentsMenu()
         {
-            var items = _agentsMenu!.DropDown;
-            items.Items.Clear();
-            items.ShowItemToolTips = true;
+            var dropDown = _agentsMenu!.DropDown;
+            dropDown.Items.Clear();
+            dropDown.ShowItemToolTips = true;
             var agents = Settings.Agents;
             for (int i = 0; i < agents.Count; i++)
             {
                 int idx = i;
                 // Only the first nine agents get Ctrl+1 to Ctrl+9; Keys.D1 + i gives the matching
                 // digit key.
-                var menu = Item(agents[i].Label, (_, _) => SwitchAgent(idx), i < 9 ? Keys.Control | (Keys.D1 + i) : Keys.None);
-                menu.Checked = i == Settings.ActiveAgent;
-                menu.ToolTipText = agents[i].Url;
-                _ = items.Items.Add(menu);
+                var agentItem = Item(agents[i].Label, (_, _) => SwitchAgent(idx), i < 9 ? Keys.Control | (Keys.D1 + i) : Keys.None);
+                agentItem.Checked = i == Settings.ActiveAgent;
+                agentItem.ToolTipText = agents[i].Url;
+                _ = dropDown.Items.Add(agentItem);
             }
             if (agents.Count == 0)
             {
-                _ = items.Items.Add(Item("No agent configured", null));
+                _ = dropDown.Items.Add(Item("No agent configured", null));
             }
-            _ = items.Items.Add(new ToolStripSeparator());
-            _ = items.Items.Add(Item("Manage Agents…", (_, _) => ShowAgentsWindow(), Keys.Control | Keys.Shift | Keys.A));
+            _ = dropDown.Items.Add(new ToolStripSeparator());
+            _ = dropDown.Items.Add(Item("Manage Agents…", (_, _) => ShowAgentsWindow(), Keys.Control | Keys.Shift | Keys.A));
             var rename = Item("Rename Current Agent…", (_, _) => RenameCurrentAgent());
             rename.Enabled = Settings.HasAgents;
-            _ = items.Items.Add(rename);
-            _ = items.Items.Add(Item("Add Agent…", (_, _) => AddAgent(), Keys.Control | Keys.N));
+            _ = dropDown.Items.Add(rename);
+            _ = dropDown.Items.Add(Item("Add Agent…", (_, _) => AddAgent(), Keys.Control | Keys.N));
             var remove = Item("Disconnect Current Agent", (_, _) => RemoveCurrentAgent());
             // Matches the rule in RemoveAgent that the last agent can't be removed.
             remove.Enabled = agents.Count > 1;
-            _ = items.Items.Add(remove);
-            _ = items.Items.Add(new ToolStripSeparator());
+            _ = dropDown.Items.Add(remove);
+            _ = dropDown.Items.Add(new ToolStripSeparator());
             var editUrl = Item("Edit Agent URL…", (_, _) => EditAgentUrl());
             editUrl.Enabled = Settings.HasAgents && !LocalAgent.IsLocal(Settings.Current);
-            _ = items.Items.Add(editUrl);
+            _ = dropDown.Items.Add(editUrl);
             var forget = Item("Forget This Agent's Certificate", (_, _) => ForgetCertificate());
             forget.Enabled = Settings.Current.CertSha256 != null;
-            _ = items.Items.Add(forget);
-            _ = items.Items.Add(new ToolStripSeparator());
+            _ = dropDown.Items.Add(forget);
+            _ = dropDown.Items.Add(new ToolStripSeparator());
             var localAgent = new ToolStripMenuItem("Local Agent");
             var installed = Local.IsInstalled;
             _ = localAgent.DropDownItems.Add(Item($"Status: {LocalAgent.Describe(Local.CurrentState)}", null));
@@ -1209,7 +1209,7 @@ namespace EvviRio
             _ = localAgent.DropDownItems.Add(logItem);
             _ = localAgent.DropDownItems.Add(folder);
             _ = localAgent.DropDownItems.Add(work);
-            _ = items.Items.Add(localAgent);
+            _ = dropDown.Items.Add(localAgent);
         }
 
         private void About()
@@ -1232,13 +1232,13 @@ namespace EvviRio
         private async void ShowTerminalCommand()
         {
             var report = await Task.Run(Local.InstallTerminalCommand);
-            var detail = TerminalCommand.Current;
+            var command = TerminalCommand.Current;
             string title;
             string message;
             if (report.Ready)
             {
                 title = "Bratania in your terminal";
-                message = $"Open a new terminal window and type bratania-agent. {(report.Managed ? "It opens the terminal workspace with this PC's conversations and settings; arguments go to the agent (bratania-agent config, bratania-agent version)." : "Your existing command was kept; it works as it did before.")}\r\n\r\nA terminal that is already open still has its old PATH. In PowerShell, paste:\r\n\r\n{detail.ActivateInPowerShell}\r\n\r\nIn Command Prompt:\r\n\r\n{detail.ActivateInCmd}\r\n\r\nThe command: {detail.CommandPath}";
+                message = $"Open a new terminal window and type bratania-agent. {(report.Managed ? "It opens the terminal workspace with this PC's conversations and settings; arguments go to the agent (bratania-agent config, bratania-agent version)." : "Your existing command was kept; it works as it did before.")}\r\n\r\nA terminal that is already open still has its old PATH. In PowerShell, paste:\r\n\r\n{command.ActivateInPowerShell}\r\n\r\nIn Command Prompt:\r\n\r\n{command.ActivateInCmd}\r\n\r\nThe command: {command.CommandPath}";
             }
             else
             {
@@ -1259,7 +1259,7 @@ namespace EvviRio
             {
                 try
                 {
-                    Clipboard.SetText(detail.ActivateInPowerShell);
+                    Clipboard.SetText(command.ActivateInPowerShell);
                 }
                 catch
                 {

@@ -313,10 +313,10 @@ public static class Settings
     {
         // The pane counts as opened before if a splitter position was saved or any agent exists.
         // This is decided only once, while the flag is still null.
-        var hadSplitBefore = S.splitterDistance != null || HasAgents;
+        var usedBefore = S.splitterDistance != null || HasAgents;
         if (S.browserPaneOpenedBefore == null)
         {
-            S.browserPaneOpenedBefore = hadSplitBefore;
+            S.browserPaneOpenedBefore = usedBefore;
             Save();
         }
     }
@@ -405,8 +405,8 @@ public static class Settings
     public static int MaxAgentTabs
     {
         // A stored 0 or missing value means 10. Anything else is clamped to the range 3 to 50.
-        get => Math.Clamp(S.maxAgentTabs is int n && n != 0 ? n : 10, 3, 50);
-        set { S.maxAgentTabs = Math.Clamp(value, 3, 50); Save(); TabLimit.RaiseChanged(); }
+        get => Math.Clamp(S.maxAgentTabs is int n && n != 0 ? n : TabLimit.DefaultLimit, TabLimit.Min, TabLimit.Max);
+        set { S.maxAgentTabs = Math.Clamp(value, TabLimit.Min, TabLimit.Max); Save(); TabLimit.RaiseChanged(); }
     }
 
     /// <summary>

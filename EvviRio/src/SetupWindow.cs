@@ -18,7 +18,7 @@ public sealed class SetupWindow : Form
 {
     /// <summary>
     /// Raised by the primary button in "Own AI key" mode only after the engine passes the checks in
-    /// Go; the form then stays disabled until Fail re-enables it.
+    /// Go; the primary button then stays disabled until Fail re-enables it.
     /// </summary>
     public Action<Engine>? OnInstallLocal;
     public Action<string>? OnConnectRemote;
