@@ -12,7 +12,7 @@ using Microsoft.Web.WebView2.Core;
 
 namespace Tests;
 
-/// <summary>Job 6 (the agent view) and its rules: zoom keys, routes, certificate trust and inspection.</summary>
+/// <summary>The agent view and its rules: zoom keys, routes, certificate trust and inspection.</summary>
 public class AgentViewTests
 {
     [Fact]

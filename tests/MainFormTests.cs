@@ -3,7 +3,7 @@ using System.Net;
 
 namespace Tests;
 
-/// <summary>Job 15: the main window's Edit menu, in the app as a user runs it.</summary>
+/// <summary>The main window's Edit menu, in the app as a user runs it.</summary>
 public class MainFormTests
 {
     /// <summary>Ctrl+A (Edit ▸ Select All) in the browser pane's address bar selects what was typed,

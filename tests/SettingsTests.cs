@@ -5,7 +5,7 @@ using Microsoft.Web.WebView2.Core;
 
 namespace Tests;
 
-/// <summary>Job 13 (the settings window) and the rules of appearance, agent origin and the Chrome offer.</summary>
+/// <summary>The settings window and the rules of appearance, agent origin and the Chrome offer.</summary>
 public class SettingsTests
 {
     [Fact]
