@@ -1,5 +1,4 @@
 using System.Drawing;
-using System.Globalization;
 using System.Text.Json;
 using Microsoft.Web.WebView2.WinForms;
 
@@ -380,7 +379,7 @@ public sealed class FindBar : TableLayoutPanel
     /// Engine is embedded in every call, but the page installs it only when window.__brataniaFind
     /// is missing, so a freshly navigated page gets it on first use. Query and scope reach the page
     /// as JSON string literals, so quotes, backslashes and newlines in the field cannot end the
-    /// string. Step is an int, formatted with the invariant culture so its minus sign is JS.
+    /// string. Step goes as JSON too, so its minus sign is JS whatever the culture.
     /// </summary>
     string Script(string query, int step)
     {
@@ -388,6 +387,6 @@ public sealed class FindBar : TableLayoutPanel
         return "(function(){"
             + Engine + @"
 return JSON.stringify(window.__brataniaFind.run(" + JsonSerializer.Serialize(query)
-            + ", " + JsonSerializer.Serialize(_scope) + ", " + step.ToString(CultureInfo.InvariantCulture) + "));})()";
+            + ", " + JsonSerializer.Serialize(_scope) + ", " + JsonSerializer.Serialize(step) + "));})()";
     }
 }
